@@ -1,0 +1,84 @@
+using QuabeVio.Shared.Data.Applications;
+using QuabeVio.SharedUi.Elements;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace QuabeVio.MissionControl.Elements
+{
+    public partial class ApplicationInfoEditor : UserControl
+    {
+        public ApplicationInfo FieldValue
+        {
+            // ToDictionary throws if two branches share a name or two tokens share an access
+            // token, so duplicates cannot be read out.
+            get => new ApplicationInfo(id.FieldValue, name.FieldValue, branches.Children.OfType<ApplicationBranchEditor>().Select(x => x.FieldValue).ToDictionary(x => x.Name, x => x), accessTokens.Children.OfType<ApplicationAccessTokenEditor>().Select(x => x.FieldValue).ToDictionary(x => x.AccessToken, x => x));
+            set
+            {
+                id.FieldValue = value.Id;
+                name.FieldValue = value.Name;
+                branches.Children.Clear();
+                // Existing children are cleared first so that assigning a new value replaces the
+                // old rows rather than appending to them.
+                foreach(var version in value.Branches.Values)
+                {
+                    AddBranch(version);
+                }
+                accessTokens.Children.Clear();
+                foreach(var accessToken in value.AccessTokens.Values)
+                {
+                    AddAccessToken(accessToken);
+                }
+            }
+        }
+
+        public ApplicationInfoEditor()
+        {
+            InitializeComponent();
+        }
+
+        void AddBranch(ApplicationBranch version, string ?uploadPath = null)
+        {
+            // Application is a snapshot built from the current editor fields. Later edits to id or
+            // name are not seen by this branch editor.
+            var editor = new ApplicationBranchEditor() { Application = FieldValue, FieldValue = version };
+            // Removal looks up the branch by its original name. If the branch was renamed, First
+            // finds no editor and throws.
+            editor.OnRemove += (a, b) => RemoveBranch(version);
+            branches.Children.Add(editor);
+
+            if(uploadPath != null)
+            {
+                editor.Update(uploadPath);
+            }
+        }
+
+        /// <summary>
+        /// Only the first editor whose current name matches is removed.
+        /// </summary>
+        void RemoveBranch(ApplicationBranch version) =>
+            branches.Children.Remove(branches.Children.OfType<ApplicationBranchEditor>().First(x => x.FieldValue.Name == version.Name));
+
+        void OnAddBranch(object sender, EventArgs e) =>
+            AddBranch(new ApplicationBranch());
+
+        void AddAccessToken(ApplicationAccessToken accessToken)
+        {
+            var editor = new ApplicationAccessTokenEditor() { FieldValue = accessToken };
+            editor.OnRemove += (a, b) => RemoveAccessToken(accessToken);
+            accessTokens.Children.Add(editor);
+        }
+
+        /// <summary>
+        /// This matches by token value, like RemoveBranch matches by name, and throws if none
+        /// matches.
+        /// </summary>
+        void RemoveAccessToken(ApplicationAccessToken accessToken) =>
+            accessTokens.Children.Remove(accessTokens.Children.OfType<ApplicationAccessTokenEditor>().First(x => x.FieldValue.AccessToken == accessToken.AccessToken));
+
+        void OnAddAccessToken(object sender, EventArgs e) =>
+            AddAccessToken(new ApplicationAccessToken());
+    }
+}

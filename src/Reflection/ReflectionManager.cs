@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace QuabeVio.MissionControl.Reflection
+{
+    public static class ReflectionManager
+    {
+        public static List<Type> AllTypes = new();
+        private static bool AllTypesLoaded = false;
+
+        public static void Ensure()
+        {
+            // Walk every assembly the launcher can see and collect its types, so code can be found by namespace or name.
+            if (AllTypesLoaded == false)
+            {
+                AllTypes.Clear();
+                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    AllTypes.AddRange(assembly.GetTypes());
+                }
+                AllTypesLoaded = true;
+            }
+        }
+    }
+}
