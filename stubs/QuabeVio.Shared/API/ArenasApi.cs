@@ -1,0 +1,47 @@
+// Stand-in for the backend's arena endpoints, answered from the in-process store.
+using QuabeVio.Shared.Data.Accounts;
+using QuabeVio.Shared.Data.Arenas;
+using QuabeVio.Shared.Data.Games;
+
+namespace QuabeVio.Shared.API;
+
+public static partial class ArenasApi
+{
+    private static List<ArenaInfo> Arenas => Store.Table<ArenaInfo>("arenas");
+    private static List<ArenaCategory> Categories => Store.Table<ArenaCategory>("arena_categories");
+
+    /// <summary>Every arena, in the order last saved.</summary>
+    public static Task<Dictionary<string, ArenaInfo>> GetArenas(PlayerAuthenticationInfo auth) =>
+        Store.Run(auth, new Dictionary<string, ArenaInfo>(), caller => Arenas.ToDictionary(a => a.Id));
+
+    public static Task<Dictionary<string, ArenaCategory>> GetArenaCategories(PlayerAuthenticationInfo auth) =>
+        Store.Run(auth, new Dictionary<string, ArenaCategory>(), caller => Categories.ToDictionary(c => c.Id));
+
+    /// <summary>Replaces every arena in list order; throws when refused.</summary>
+    public static async Task UpdateArenas(PlayerAuthenticationInfo auth, List<ArenaInfo> arenas)
+    {
+        var copy = Store.Copy(arenas);
+        if (!await Store.Run(auth, false, caller =>
+            {
+                if (caller.ArenaSettingsEditableScope().Count == 0) return false;
+                Arenas.Clear();
+                Arenas.AddRange(copy);
+                return true;
+            }))
+            throw new UnauthorizedAccessException("unauthorized");
+    }
+
+    /// <summary>Replaces every category; only an account that may edit every arena may; throws when refused.</summary>
+    public static async Task UpdateArenaCategories(PlayerAuthenticationInfo auth, List<ArenaCategory> categories)
+    {
+        var copy = Store.Copy(categories);
+        if (!await Store.Run(auth, false, caller =>
+            {
+                if (!caller.ArenaEditPermissions.Contains("*")) return false;
+                Categories.Clear();
+                Categories.AddRange(copy);
+                return true;
+            }))
+            throw new UnauthorizedAccessException("unauthorized");
+    }
+}
