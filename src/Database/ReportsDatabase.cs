@@ -130,7 +130,7 @@ public static class ReportsDatabase
                 // Rows with no status set fall back to the resolved flag.
                 var state = string.IsNullOrEmpty(report.Status) ? (report.Resolved ? "handled" : "open") : report.Status;
                 ReportQueryTags.Add(report.Id,
-                    $"{creator},{report.CreatorAccountUuid},{target},{report.ReferencedObjectId},{category},{state},{report.Type}{report.Comment},{DateTimeOffset.FromUnixTimeMilliseconds(report.Date).DateTime.ToLocalTime():yyyy-MM-dd HH:mm}"
+                    $"{creator},{report.CreatorAccountUuid},{target},{report.ReferencedObjectId},{category},{state},{report.Type},{report.Comment},{DateTimeOffset.FromUnixTimeMilliseconds(report.Date).DateTime.ToLocalTime():yyyy-MM-dd HH:mm}"
                         .ToLower().Split(',').ToList());
             }
         });

@@ -1,0 +1,69 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using QuabeVio.MissionControl.Logic;
+
+namespace QuabeVio.MissionControl.Pages;
+
+/// <summary>
+/// The signed-in shell: one sidebar button per page the user has, the current page beside it. Pages are built here, after
+/// the sign-in has loaded the data, and reached from anywhere through the static members.
+/// </summary>
+public partial class MissionControlPage : UserControl
+{
+    private static MissionControlPage? _shell;
+    private readonly Dictionary<string, FrameworkElement> _pages = new();
+    private readonly Dictionary<string, Button> _buttons = new();
+    private readonly Dictionary<string, TextBlock> _badges = new();
+
+    public MissionControlPage()
+    {
+        InitializeComponent();
+        _shell = this;
+        var user = AuthManager.CurentUser;
+        var rights = user.SystemPermissions;
+
+        if (_pages.Count > 0)
+            NavigateTo(_pages.Keys.First());
+    }
+
+    private void Register(string key, bool allowed, Func<FrameworkElement> create)
+    {
+        if (!allowed) return;
+        _pages[key] = create();
+        var badge = new TextBlock { Foreground = Brushes.White, FontSize = 11, Margin = new Thickness(6, 0, 0, 0), Visibility = Visibility.Collapsed };
+        var label = new DockPanel();
+        DockPanel.SetDock(badge, Dock.Right);
+        label.Children.Add(badge);
+        label.Children.Add(new TextBlock { Text = key });
+        var button = new Button { Content = label, Style = (Style)FindResource("NormalButton"), HorizontalContentAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0, 0, 0, 4) };
+        button.Click += (_, _) => NavigateTo(key);
+        sidebar.Children.Add(button);
+        _buttons[key] = button;
+        _badges[key] = badge;
+    }
+
+    public static bool HasPage(string key) => _shell?._pages.ContainsKey(key) == true;
+
+    public static void NavigateTo(string key)
+    {
+        if (_shell == null || !_shell._pages.TryGetValue(key, out var page)) return;
+        _shell.pageHost.Child = page;
+        foreach (var (k, button) in _shell._buttons)
+            button.Background = (Brush)_shell.FindResource(k == key ? "AccentBrush" : "Surface2Brush");
+    }
+
+    private static void SetBadge(string key, int count)
+    {
+        if (_shell == null || !_shell._badges.TryGetValue(key, out var badge)) return;
+        badge.Text = count.ToString();
+        badge.Visibility = count > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void OnSignOut(object sender, RoutedEventArgs e)
+    {
+        AuthManager.SignOut();
+        _shell = null;
+        MainWindow.Instance.content.Child = new SignInPage();
+    }
+}

@@ -1,0 +1,28 @@
+using QuabeVio.MissionControl.Logic;
+using QuabeVio.Shared.API;
+using QuabeVio.Shared.Utils;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QuabeVio.MissionControl.Tests;
+
+/// <summary>Signs in over a fresh copy of the backend stand-in's seed, as AuthManager.Authenticate does up to opening the window.</summary>
+internal static class TestSession
+{
+    public const string ModeratorEmail = "moderator@missioncontrol.test";
+    public const string ModeratorPassword = "mission-control";
+
+    /// <summary>Returns the backend's refusal, or "" once the account is the signed-in user.</summary>
+    public static async Task<string> SignIn(string email = ModeratorEmail, string password = ModeratorPassword)
+    {
+        Store.Reset();
+        AuthManager.IsAuthenticated = false;
+        AuthManager.CurentUser = Shared.Data.Accounts.PlayerAccount.Empty;
+        var (error, account) = await AuthApi.Authenticate(email, SecurityUtils.GetStringSha256Hash(SecurityUtils.GetStringSha256Hash(password)));
+        if (error != "" || account == null)
+            return error;
+        AuthManager.CurentUser = account.Value;
+        AuthManager.IsAuthenticated = true;
+        return "";
+    }
+}
