@@ -18,6 +18,5 @@ public class DoubleTextInputPopup : PopupBody
         var cancel = Theme.MakeButton("CANCEL", Theme.HoverBrush);
         cancel.Click += (_, _) => Dismiss();
         PopupLayout.Buttons(stack, cancel, confirm);
-        Loaded += (_, _) => first.Focus();
     }
 }

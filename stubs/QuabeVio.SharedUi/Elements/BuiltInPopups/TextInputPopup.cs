@@ -23,6 +23,5 @@ public class TextInputPopup : PopupBody
         var cancel = Theme.MakeButton(cancelText, Theme.HoverBrush);
         cancel.Click += (_, _) => Dismiss();
         PopupLayout.Buttons(stack, cancel, confirm);
-        Loaded += (_, _) => _input.Focus();
     }
 }
