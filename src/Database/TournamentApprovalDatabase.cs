@@ -138,7 +138,7 @@ public static class TournamentApprovalDatabase
     /// <summary>
     /// The amount is in cents, as an int.
     /// </summary>
-    public static async Task<bool> TopUpPrize(string id, int cents, string note)
+    public static async Task<bool> TopUpPrize(string id, int cents, string note = "")
     {
         return await TournamentsApi.TopUpPrize(AuthManager.CurentUser.AuthInfo(), id, cents, note);
     }
