@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using QuabeVio.MissionControl.Database;
 using QuabeVio.MissionControl.Logic;
 
 namespace QuabeVio.MissionControl.Pages;
@@ -63,6 +64,7 @@ public partial class MissionControlPage : UserControl
     private void OnSignOut(object sender, RoutedEventArgs e)
     {
         AuthManager.SignOut();
+        SessionData.ClearAll();
         _shell = null;
         MainWindow.Instance.content.Child = new SignInPage();
     }
