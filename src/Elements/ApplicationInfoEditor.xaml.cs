@@ -44,9 +44,7 @@ namespace QuabeVio.MissionControl.Elements
             // Application is a snapshot built from the current editor fields. Later edits to id or
             // name are not seen by this branch editor.
             var editor = new ApplicationBranchEditor() { Application = FieldValue, FieldValue = version };
-            // Removal looks up the branch by its original name. If the branch was renamed, First
-            // finds no editor and throws.
-            editor.OnRemove += (a, b) => RemoveBranch(version);
+            editor.OnRemove += (a, b) => RemoveBranch(editor);
             branches.Children.Add(editor);
 
             if(uploadPath != null)
@@ -55,11 +53,8 @@ namespace QuabeVio.MissionControl.Elements
             }
         }
 
-        /// <summary>
-        /// Only the first editor whose current name matches is removed.
-        /// </summary>
-        void RemoveBranch(ApplicationBranch version) =>
-            branches.Children.Remove(branches.Children.OfType<ApplicationBranchEditor>().First(x => x.FieldValue.Name == version.Name));
+        void RemoveBranch(ApplicationBranchEditor editor) =>
+            branches.Children.Remove(editor);
 
         void OnAddBranch(object sender, EventArgs e) =>
             AddBranch(new ApplicationBranch());
@@ -67,16 +62,12 @@ namespace QuabeVio.MissionControl.Elements
         void AddAccessToken(ApplicationAccessToken accessToken)
         {
             var editor = new ApplicationAccessTokenEditor() { FieldValue = accessToken };
-            editor.OnRemove += (a, b) => RemoveAccessToken(accessToken);
+            editor.OnRemove += (a, b) => RemoveAccessToken(editor);
             accessTokens.Children.Add(editor);
         }
 
-        /// <summary>
-        /// This matches by token value, like RemoveBranch matches by name, and throws if none
-        /// matches.
-        /// </summary>
-        void RemoveAccessToken(ApplicationAccessToken accessToken) =>
-            accessTokens.Children.Remove(accessTokens.Children.OfType<ApplicationAccessTokenEditor>().First(x => x.FieldValue.AccessToken == accessToken.AccessToken));
+        void RemoveAccessToken(ApplicationAccessTokenEditor editor) =>
+            accessTokens.Children.Remove(editor);
 
         void OnAddAccessToken(object sender, EventArgs e) =>
             AddAccessToken(new ApplicationAccessToken());

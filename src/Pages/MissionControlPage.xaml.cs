@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using QuabeVio.MissionControl.Database;
 using QuabeVio.MissionControl.Logic;
+using QuabeVio.MissionControl.Pages.SubPages;
 
 namespace QuabeVio.MissionControl.Pages;
 
@@ -23,6 +24,10 @@ public partial class MissionControlPage : UserControl
         _shell = this;
         var user = AuthManager.CurentUser;
         var rights = user.SystemPermissions;
+
+        // Community and commerce. Each flag is the right the page's own refusals name.
+        Register("API ACCESS", rights.EditServers, () => new ApiAccessPage());
+        Register("APPS", user.AppEditPermissions.Count > 0, () => new AppsPage());
 
         if (_pages.Count > 0)
             NavigateTo(_pages.Keys.First());
