@@ -1,4 +1,4 @@
-// Stand-in for the backend's plain HTTP routes (Trello cards, published builds), answered from the in-process store.
+// Stand-in for the backend's plain HTTP routes (Trello cards, published builds, replay files), answered from the in-process store.
 using Newtonsoft.Json;
 using QuabeVio.Shared.Data.Accounts;
 
@@ -41,10 +41,30 @@ internal static class Backend
         }).Result;
     }
 
-    /// <summary>The file at a GET path, or null when there is none.</summary>
-    public static byte[]? Get(string path)
+    /// <summary>The file at a GET path (with its query), or null when there is none.</summary>
+    public static byte[]? Get(string pathAndQuery)
     {
+        var parts = pathAndQuery.Split('?', 2);
+        var path = parts[0];
         const string builds = "/application-builds/";
+        if (path == "/api/replays/play")
+        {
+            // The recording of a game, counted as a download; a game whose upload never finished has none.
+            var replayId = (parts.Length > 1 ? parts[1] : "").Split('&').Where(p => p.StartsWith("replayId="))
+                .Select(p => Uri.UnescapeDataString(p.Substring("replayId=".Length))).FirstOrDefault() ?? "";
+            return Store.Use(() =>
+            {
+                var content = LocalFiles.ReplayFiles.FirstOrDefault(f => f.Key == replayId)?.Content;
+                int index = ReplaysApi.Replays.FindIndex(r => r.ReplayId == replayId);
+                if (content != null && index >= 0)
+                {
+                    var replay = ReplaysApi.Replays[index];
+                    replay.Downloads++;
+                    ReplaysApi.Replays[index] = replay;
+                }
+                return content;
+            }).Result;
+        }
         if (!path.StartsWith(builds))
             return null;
         var name = path.Substring(builds.Length);

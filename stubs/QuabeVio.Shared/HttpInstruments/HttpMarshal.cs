@@ -13,7 +13,7 @@ public static class HttpMarshal
     public static async Task GetFile(string url, string destPath, Dictionary<string, string> headers, Action<double> progress)
     {
         progress?.Invoke(0);
-        var content = Backend.Get(new Uri(url).AbsolutePath)
+        var content = Backend.Get(new Uri(url).PathAndQuery)
             ?? throw new HttpRequestException("404 Not Found: " + url, null, System.Net.HttpStatusCode.NotFound);
         var folder = Path.GetDirectoryName(destPath);
         if (!string.IsNullOrEmpty(folder))
