@@ -121,7 +121,9 @@ public static partial class MatchesApi
             Attempts = new() { new MatchAttempt { Rows = teams.SelectMany(t => t).ToList() } },
             Ruling = r.IsDodgeRecord() ? Ruling(r) : null,
             VerdictTone = r.IsValid && incident == "" ? "ok" : "warn",
-            VerdictTail = !r.IsValid ? "The game was invalidated, so it does not count." : r.EloDelta != 0 && !r.IsUnranked ? r.EloDelta + " Elo changed hands." : "",
+            VerdictTail = incident == "dodge" ? (r.DodgeRuling == "accidental" ? "Ruled an accident, so the loss no longer counts." : "")
+                : !r.IsValid ? "The game was invalidated, so it does not count."
+                : r.EloDelta != 0 && !r.IsUnranked ? r.EloDelta + " Elo changed hands." : "",
         };
         if (r.IsSoloQueue() || r.IsPartyQueue()) view.Badges.Add(Chip(r.IsSoloQueue() ? "SOLO" : "PARTY", "info"));
         if (r.IsUnranked) view.Badges.Add(Chip("UNRANKED", ""));
@@ -236,9 +238,10 @@ public static partial class MatchesApi
                 Matches = around.Take(MaxShown).Select(r => View(r, uuid, SystemReporter.Is(report.CreatorAccountUuid) ? "" : report.CreatorAccountUuid)).ToList(),
                 Total = around.Count,
                 EmptyText = "The player played no match in the 24 hours before this report.",
-                Subtitle = "No dodge on record in the 24 hours before this report. These are every match the player played in that time.",
             };
-            if (cases.Count > 0)
+            if (cases.Count == 0)
+                view.Subtitle = "No dodge on record in the 24 hours before this report. These are every match the player played in that time.";
+            else
             {
                 view.Dodges = cases.Select(r => Case(r, Store.Now)).ToList();
                 view.Headline = (name == "" ? "The player" : name) + " dodged " + cases.Count + (cases.Count == 1 ? " match" : " matches") + " in the 24 hours before this report";

@@ -48,16 +48,15 @@ public static partial class ReportsApi
             var result = groups.Select(g =>
             {
                 var all = ManagementApi.Actions.Where(a => a.GroupId == g.Key).ToList();
+                // The row on their own account when there is one, else the address or device that blocks them.
                 var sanction = g.FirstOrDefault(Own) ?? g.First();
-                var stillActive = g.Any(a => a.IsActiveAt(now));
-                var lifted = stillActive ? null : g.Where(a => !a.Active).OrderByDescending(a => a.LiftedAt).FirstOrDefault();
                 return new AppealedBan
                 {
                     Sanction = sanction,
-                    StillActive = stillActive,
+                    StillActive = sanction.IsActiveAt(now),
                     IssuedByName = AccountsApi.NameOf(sanction.IssuedBy),
-                    LiftedAt = lifted?.LiftedAt ?? 0,
-                    LiftedByName = lifted == null ? "" : AccountsApi.NameOf(lifted.LiftedBy),
+                    LiftedAt = sanction.Active ? 0 : sanction.LiftedAt,
+                    LiftedByName = sanction.Active ? "" : AccountsApi.NameOf(sanction.LiftedBy),
                     Subjects = all.Select(a => a.SubjectType).Distinct().ToList(),
                     ViaSharedIdentity = !g.Any(Own),
                     BannedAccountName = g.Any(Own) ? "" : AccountsApi.NameOf(sanction.AccountUuid),
