@@ -37,9 +37,7 @@ public static partial class AccountsApi
     private static List<LinkedIdentity> LinkedIdentities => Store.Table<LinkedIdentity>("linked_identities");
     private static List<FriendRequest> FriendRequests => Store.Table<FriendRequest>("friend_requests");
 
-    internal static string NameOf(string uuid) => Accounts.FirstOrDefault(a => a.Uuid == uuid).DisplayName ?? "";
-
-    private static AdminPlayerLink LinkTo(string uuid) => new() { Uuid = uuid, DisplayName = NameOf(uuid) };
+    private static AdminPlayerLink LinkTo(string uuid) => new() { Uuid = uuid, DisplayName = DisplayNameOf(uuid) };
 
     /// <summary>Every sanction on the account and on the addresses and devices it signed in from, newest first.</summary>
     public static Task<List<ModerationAction>> GetModerationHistory(PlayerAuthenticationInfo auth, string uuid) =>
@@ -149,6 +147,6 @@ public static partial class AccountsApi
         Store.Run(auth, new List<AdminDodgerRow>(), caller => ReplaysApi.Replays.Where(MatchesApi.IsDeliberateDodge)
             .SelectMany(r => r.Players.Where(p => p.IsCompetitor()).Select(p => (p.PlayerAccountUuid, At: MatchesApi.DateOf(r))))
             .GroupBy(d => d.PlayerAccountUuid)
-            .Select(g => new AdminDodgerRow { Uuid = g.Key, DisplayName = NameOf(g.Key), Count = g.Count(), LastMs = g.Max(d => d.At) })
+            .Select(g => new AdminDodgerRow { Uuid = g.Key, DisplayName = DisplayNameOf(g.Key), Count = g.Count(), LastMs = g.Max(d => d.At) })
             .OrderByDescending(r => r.Count).ThenByDescending(r => r.LastMs).Take(10).ToList());
 }

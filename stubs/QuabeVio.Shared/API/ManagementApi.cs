@@ -222,7 +222,7 @@ public static partial class ManagementApi
                     var row = new BanTargetAccount
                     {
                         Uuid = uuid,
-                        DisplayName = AccountsApi.NameOf(uuid),
+                        DisplayName = AccountsApi.DisplayNameOf(uuid),
                         LinkType = from.Hops == 0 ? type : "",
                         LinkVia = via,
                         Hops = from.Hops + 1,
@@ -240,7 +240,7 @@ public static partial class ManagementApi
             // The subjects of the ban being edited are listed even when they no longer link.
             var editing = Actions.Where(a => a.GroupId == groupId && groupId != "" && a.IsActiveAt(now)).ToList();
             foreach (var uuid in editing.Where(a => a.SubjectType == "account" && !rows.Any(r => r.Uuid == a.SubjectValue)).Select(a => a.SubjectValue).Distinct())
-                rows.Add(new BanTargetAccount { Uuid = uuid, DisplayName = AccountsApi.NameOf(uuid), LinkVia = "in this ban", Hops = MaxHops, ActiveSanctionLabel = SanctionLabel("account", uuid, now) });
+                rows.Add(new BanTargetAccount { Uuid = uuid, DisplayName = AccountsApi.DisplayNameOf(uuid), LinkVia = "in this ban", Hops = MaxHops, ActiveSanctionLabel = SanctionLabel("account", uuid, now) });
 
             List<BanTargetValue> Values(string type, Func<PlayerAccountLoginRecord, string> key)
             {

@@ -43,7 +43,7 @@ public static partial class MatchesApi
 
     private static string NameOf(ReplayPlayerData p)
     {
-        var name = AccountsApi.NameOf(p.PlayerAccountUuid);
+        var name = AccountsApi.DisplayNameOf(p.PlayerAccountUuid);
         return name != "" ? name : p.DisplayName != "" ? p.DisplayName : "(deleted account)";
     }
 
@@ -146,7 +146,7 @@ public static partial class MatchesApi
         view.Log.Add(When(r) + "  recorded on " + (r.MapName == "" ? "an unknown map" : r.MapName) + (r.Duration == "" ? "" : ", lasted " + r.Duration));
         foreach (var c in r.Comments)
             view.Log.Add(DateTimeOffset.FromUnixTimeMilliseconds(c.Date).UtcDateTime.ToString("yyyy-MM-dd HH:mm") + " UTC  "
-                + (AccountsApi.NameOf(c.PlayerAccountUuid) is var n && n != "" ? n : "(unknown)") + ": " + c.CommentContent);
+                + (AccountsApi.DisplayNameOf(c.PlayerAccountUuid) is var n && n != "" ? n : "(unknown)") + ": " + c.CommentContent);
         return view;
     }
 
@@ -232,7 +232,7 @@ public static partial class MatchesApi
             var at = report.HasIncidentTime ? report.IncidentAtMs : report.Date;
             var around = Replays.Where(r => Played(r, uuid) && DateOf(r) <= at && DateOf(r) >= at - UnixMs.Day).OrderByDescending(DateOf).ToList();
             var cases = around.Where(r => r.IsDodgeRecord()).ToList();
-            var name = AccountsApi.NameOf(uuid);
+            var name = AccountsApi.DisplayNameOf(uuid);
             var view = new MatchListView
             {
                 Matches = around.Take(MaxShown).Select(r => View(r, uuid, SystemReporter.Is(report.CreatorAccountUuid) ? "" : report.CreatorAccountUuid)).ToList(),

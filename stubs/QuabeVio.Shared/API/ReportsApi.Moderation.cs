@@ -54,12 +54,12 @@ public static partial class ReportsApi
                 {
                     Sanction = sanction,
                     StillActive = sanction.IsActiveAt(now),
-                    IssuedByName = AccountsApi.NameOf(sanction.IssuedBy),
+                    IssuedByName = AccountsApi.DisplayNameOf(sanction.IssuedBy),
                     LiftedAt = sanction.Active ? 0 : sanction.LiftedAt,
-                    LiftedByName = sanction.Active ? "" : AccountsApi.NameOf(sanction.LiftedBy),
+                    LiftedByName = sanction.Active ? "" : AccountsApi.DisplayNameOf(sanction.LiftedBy),
                     Subjects = all.Select(a => a.SubjectType).Distinct().ToList(),
                     ViaSharedIdentity = !g.Any(Own),
-                    BannedAccountName = g.Any(Own) ? "" : AccountsApi.NameOf(sanction.AccountUuid),
+                    BannedAccountName = g.Any(Own) ? "" : AccountsApi.DisplayNameOf(sanction.AccountUuid),
                     OtherActiveBans = ManagementApi.Actions.Where(a => a.GroupId != g.Key && Own(a) && a.IsActiveAt(now)).Select(a => a.GroupId).Distinct().Count(),
                 };
             }).ToList();
@@ -75,7 +75,7 @@ public static partial class ReportsApi
                 StillActive = true,
                 ClanWarArenaId = b.ArenaId,
                 ClanWarArenaName = b.ArenaName,
-                IssuedByName = AccountsApi.NameOf(b.IssuedBy),
+                IssuedByName = AccountsApi.DisplayNameOf(b.IssuedBy),
                 Subjects = new() { "account" },
             }));
             return result;
