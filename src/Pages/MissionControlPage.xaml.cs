@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using QuabeVio.MissionControl.Database;
 using QuabeVio.MissionControl.Logic;
+using QuabeVio.MissionControl.Pages.SubPages;
 
 namespace QuabeVio.MissionControl.Pages;
 
@@ -23,6 +24,9 @@ public partial class MissionControlPage : UserControl
         _shell = this;
         var user = AuthManager.CurentUser;
         var rights = user.SystemPermissions;
+
+        Register("CHANGELOG", user.HasPermissionsForMissionControl(), () => new ChangelogPage());
+        Register("FEATURED STREAMERS", rights.EditAccounts, () => new FeaturedStreamersPage());
 
         if (_pages.Count > 0)
             NavigateTo(_pages.Keys.First());

@@ -22,8 +22,8 @@ namespace QuabeVio.MissionControl.Pages.SubPages
 
             entries.EmptyText = "No changelog entries yet. Use + to write one.";
             // The list addresses entries by their index in ChangelogDatabase.Entries. Any insert,
-            // remove or reload changes what each index means, so every such change below is
-            // followed by UpdateVirtualizer and a reset or lookup of the selection.
+            // remove or reload changes what each index means, so every such change below clears
+            // the selection first and is followed by UpdateVirtualizer and a lookup of the selection.
             entries.GetEntryCount = () => ChangelogDatabase.Entries.Count;
 
             // The editor's current value is written back into the list before the selection moves.
@@ -89,6 +89,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
                     && entries.SelectedEntryIndex < ChangelogDatabase.Entries.Count
                     ? ChangelogDatabase.Entries[entries.SelectedEntryIndex].Id
                     : null;
+                entries.SelectedEntryIndex = -1;
 
                 await ChangelogDatabase.Reload();
 
@@ -128,6 +129,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             };
 
             // New entries go in at index 0, which is why index 0 is selected straight after.
+            entries.SelectedEntryIndex = -1;
             ChangelogDatabase.Entries.Insert(0, empty);
             entriesCount.Text = ChangelogDatabase.Entries.Count.ToString();
             entries.UpdateVirtualizer(true, false, true);
@@ -154,6 +156,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
                     // Drop the unsaved placeholder and reload, so the list keeps
                     // the server's copy of what it is showing.
                     int placeholder = entries.SelectedEntryIndex;
+                    entries.SelectedEntryIndex = -1;
                     // Only an entry with an empty Id is removed here, so saving an existing entry
                     // never drops a row that is still on the server.
                     if (placeholder >= 0 && placeholder < ChangelogDatabase.Entries.Count
@@ -199,7 +202,8 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             if (entries.SelectedEntryIndex < 0 || entries.SelectedEntryIndex >= ChangelogDatabase.Entries.Count)
                 return;
 
-            ChangelogEntry entry = ChangelogDatabase.Entries[entries.SelectedEntryIndex];
+            int selected = entries.SelectedEntryIndex;
+            ChangelogEntry entry = ChangelogDatabase.Entries[selected];
             LoadingPopup popup = new LoadingPopup();
             PopupVisualizer.ShowPopup(popup, null, null);
 
@@ -208,14 +212,14 @@ namespace QuabeVio.MissionControl.Pages.SubPages
                 // A placeholder that was never saved only exists locally, so it is removed from
                 // the list without a server call. A saved entry goes through
                 // ChangelogDatabase.Delete instead.
+                entries.SelectedEntryIndex = -1;
                 if (!string.IsNullOrEmpty(entry.Id))
                     await ChangelogDatabase.Delete(entry.Id);
                 else
-                    ChangelogDatabase.Entries.RemoveAt(entries.SelectedEntryIndex);
+                    ChangelogDatabase.Entries.RemoveAt(selected);
 
                 entriesCount.Text = ChangelogDatabase.Entries.Count.ToString();
                 entries.UpdateVirtualizer(true, false, true);
-                entries.SelectedEntryIndex = -1;
                 info.Visibility = Visibility.Hidden;
 
                 AdminUi.Toast("Changelog entry deleted.", AdminUi.ToastKind.Success);

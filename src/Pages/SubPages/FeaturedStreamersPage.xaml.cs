@@ -15,8 +15,8 @@ namespace QuabeVio.MissionControl.Pages.SubPages
     {
         /// <summary>
         /// Page for the featured streamer list. FeaturedStreamersDatabase.Streamers is the list
-        /// shown, and list indexes point straight into it, so every insert or removal must be
-        /// followed by UpdateVirtualizer before an index is used again.
+        /// shown, and list indexes point straight into it, so every insert or removal must clear
+        /// the selection first and be followed by UpdateVirtualizer before an index is used again.
         /// </summary>
         public FeaturedStreamersPage()
         {
@@ -122,6 +122,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
                 string selectedId = (streamers.SelectedEntryIndex >= 0 && streamers.SelectedEntryIndex < FeaturedStreamersDatabase.Streamers.Count)
                     ? FeaturedStreamersDatabase.Streamers[streamers.SelectedEntryIndex].Id
                     : null;
+                streamers.SelectedEntryIndex = -1;
 
                 await FeaturedStreamersDatabase.Reload();
 
@@ -165,6 +166,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             s.Note = "";
 
             // New rows go to the top, so index 0 is the row just added.
+            streamers.SelectedEntryIndex = -1;
             FeaturedStreamersDatabase.Streamers.Insert(0, s);
             streamersCount.Text = FeaturedStreamersDatabase.Streamers.Count.ToString();
             streamers.UpdateVirtualizer(true, false, true);
@@ -193,6 +195,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
                 // Drop the blank local row that was being edited (new streamer) so the reload
                 // shows the saved record with its real ID.
                 int editingIndex = streamers.SelectedEntryIndex;
+                streamers.SelectedEntryIndex = -1;
 
                 if (editingIndex >= 0 && editingIndex < FeaturedStreamersDatabase.Streamers.Count)
                 {
@@ -239,25 +242,27 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             if (streamers.SelectedEntryIndex < 0 || streamers.SelectedEntryIndex >= FeaturedStreamersDatabase.Streamers.Count)
                 return;
 
-            FeaturedStreamer s = FeaturedStreamersDatabase.Streamers[streamers.SelectedEntryIndex];
+            int selected = streamers.SelectedEntryIndex;
+            FeaturedStreamer s = FeaturedStreamersDatabase.Streamers[selected];
 
             LoadingPopup loadingPopup = new LoadingPopup();
             PopupVisualizer.ShowPopup(loadingPopup);
 
             try
             {
+                // Selection is cleared before removal, because afterwards the old index would point
+                // at the next streamer.
+                streamers.SelectedEntryIndex = -1;
+
                 // A brand-new, unsaved row has no ID yet and never existed server-side - just drop it.
                 if (!string.IsNullOrEmpty(s.Id))
                     await FeaturedStreamersDatabase.Delete(s.Id);
                 else
-                    FeaturedStreamersDatabase.Streamers.RemoveAt(streamers.SelectedEntryIndex);
+                    FeaturedStreamersDatabase.Streamers.RemoveAt(selected);
 
                 streamersCount.Text = FeaturedStreamersDatabase.Streamers.Count.ToString();
                 streamers.UpdateVirtualizer(true, false, true);
 
-                // Selection is cleared after removal, because the old index would now point at the
-                // next streamer.
-                streamers.SelectedEntryIndex = -1;
                 info.Visibility = Visibility.Hidden;
 
                 AdminUi.Toast("Streamer removed.", AdminUi.ToastKind.Success);
@@ -281,6 +286,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             s.Game = "";
             s.Note = "";
 
+            streamers.SelectedEntryIndex = -1;
             FeaturedStreamersDatabase.Streamers.Insert(0, s);
             streamersCount.Text = FeaturedStreamersDatabase.Streamers.Count.ToString();
             streamers.UpdateVirtualizer(true, false, true);
