@@ -141,6 +141,7 @@ public class EventPrizesPage : UserControl
         // Lets the action badges elsewhere in the app catch up with this page.
         MissionControlPage.RefreshActionBadgesAsync();
         _listStatus.Text = "Loading...";
+        _listStatus.Visibility = Visibility.Visible;
         try
         {
             // Replaces the whole list with the server's copy. Nothing here merges local edits, so
@@ -173,6 +174,7 @@ public class EventPrizesPage : UserControl
             // On failure the previous _prizes list and its rows stay on screen. Only the status
             // line reports the error.
             _listStatus.Text = "Could not load prizes: " + ex.Message;
+            _listStatus.Visibility = Visibility.Visible;
         }
     }
 

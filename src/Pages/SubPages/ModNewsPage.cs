@@ -340,13 +340,13 @@ public class ModNewsPage : UserControl
 
     private void RebuildModCombo()
     {
+        var keep = SelectedTag(_editMod);
         _editMod.Items.Clear();
         foreach (var mod in _mods)
             _editMod.Items.Add(new ComboBoxItem { Tag = mod.Guid, Content = mod.Name });
-        // Keeps the current selection when there is one. It only defaults to the first mod when
-        // nothing is selected, for example on the first load or after Items.Clear() reset the
-        // selection.
-        if (_editMod.Items.Count > 0 && _editMod.SelectedIndex < 0) _editMod.SelectedIndex = 0;
+        // Items.Clear() drops the selection, so the mod selected before is picked again. It only
+        // defaults to the first mod when none was selected or that mod is gone.
+        if (_editMod.Items.Count > 0) SelectComboItem(_editMod, keep);
     }
 
     private void RebuildVersionCombo(string modGuid, string? keep = null)

@@ -46,7 +46,7 @@ public class NewsPage : UserControl
     private TextBox _editExpires = null!;
     private string _editingId = "";
     private Button _editSaveBtn = null!;
-    private ProgressBar _editUploadProgress = null!;
+    private System.Windows.Controls.ProgressBar _editUploadProgress = null!;
     private TextBlock _editUploadStatus = null!;
     private TextBlock _editHeader = null!;
 
@@ -676,7 +676,7 @@ public class NewsPage : UserControl
         urlCol.Children.Add(urlInputRow);
 
         // Upload progress strip and status line below the URL field.
-        _editUploadProgress = new ProgressBar
+        _editUploadProgress = new System.Windows.Controls.ProgressBar
         {
             Minimum = 0,
             Maximum = 100,

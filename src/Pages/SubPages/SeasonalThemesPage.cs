@@ -83,7 +83,7 @@ public class SeasonalThemesPage : UserControl
             _schedule = await SeasonalThemesApi.GetSchedule(AuthManager.CurentUser.AuthInfo());
             _savedJson = JsonConvert.SerializeObject(_schedule);
         }
-        catch (Exception e) { AdminUi.Toast($"Could not load seasonal themes: {e.Message}", AdminUi.ToastKind.Success); }
+        catch (Exception e) { AdminUi.Toast($"Could not load seasonal themes: {e.Message}", AdminUi.ToastKind.Error); }
         _loading = false;
 
         Render();

@@ -1,6 +1,7 @@
 using QuabeVio.MissionControl.Elements;
 using QuabeVio.MissionControl.Logic;
 using QuabeVio.Shared.API;
+using QuabeVio.Shared.Data.Accounts;
 using QuabeVio.Shared.Data.XpEvents;
 using System;
 using System.Collections.Generic;
@@ -244,12 +245,13 @@ public class XpEventsPage : UserControl {
     private void Edit(XpEvent e) {
         _isNew = false;
         _draft = e;
-        // Loaded events may carry null lists. The editor and PruneFactions call Count, Contains
-        // and Remove on them without checking.
-        _draft.Games ??= new();
-        _draft.Factions ??= new();
-        _draft.Arenas ??= new();
-        _draft.Rotation ??= new();
+        // The lists are copied, so toggles change the draft and not the listed event until Save,
+        // and null lists become empty. The editor and PruneFactions call Count, Contains and
+        // Remove on them without checking.
+        _draft.Games = e.Games?.ToList() ?? new();
+        _draft.Factions = e.Factions?.ToList() ?? new();
+        _draft.Arenas = e.Arenas?.ToList() ?? new();
+        _draft.Rotation = e.Rotation?.ToList() ?? new();
         // The mode is inferred from the lists, and rotation wins if both are filled. The mode
         // toggles then keep only one of the two lists non-empty.
         _factionMode = _draft.Rotation.Count > 0 ? "rotation" : _draft.Factions.Count > 0 ? "fixed" : "any";
