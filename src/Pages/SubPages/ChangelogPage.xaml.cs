@@ -209,10 +209,10 @@ namespace QuabeVio.MissionControl.Pages.SubPages
 
             try
             {
+                entries.SelectedEntryIndex = -1;
                 // A placeholder that was never saved only exists locally, so it is removed from
                 // the list without a server call. A saved entry goes through
                 // ChangelogDatabase.Delete instead.
-                entries.SelectedEntryIndex = -1;
                 if (!string.IsNullOrEmpty(entry.Id))
                     await ChangelogDatabase.Delete(entry.Id);
                 else
