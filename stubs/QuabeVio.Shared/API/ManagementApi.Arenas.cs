@@ -27,6 +27,8 @@ public static partial class ManagementApi
     private static List<QueuedPlayer> Queue => Store.Table<QueuedPlayer>("arena_queue");
     private static List<ArenaRestart> Restarts => Store.Table<ArenaRestart>("arena_restarts");
 
+    private static string Time(long ms) => DateTimeOffset.FromUnixTimeMilliseconds(ms).UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss") + " UTC";
+
     /// <summary>Restarts the arena: every session in it ends, so its queue empties.</summary>
     public static Task RestartArena(PlayerAuthenticationInfo auth, string arenaId) =>
         Store.Run(auth, false, caller =>
@@ -45,13 +47,12 @@ public static partial class ManagementApi
             var arena = Store.Table<ArenaInfo>("arenas").FirstOrDefault(a => a.Id == arenaId);
             if (arena.Id == null) return "No arena " + arenaId + ".";
             var names = Store.Table<PlayerAccount>("accounts").ToDictionary(a => a.Uuid, a => a.DisplayName);
-            var now = Store.Now;
             var waiting = Queue.Where(q => q.ArenaId == arenaId).OrderBy(q => q.Gamemode).ThenBy(q => q.JoinedAtMs).ToList();
-            var lines = new List<string> { $"Queue of {arena.Name} ({arena.Id}) at {DateTimeOffset.FromUnixTimeMilliseconds(now):yyyy-MM-dd HH:mm:ss} UTC", $"{waiting.Count} waiting", "" };
-            lines.AddRange(waiting.Select(q => $"{q.Gamemode,-12} {names.GetValueOrDefault(q.Uuid, q.Uuid),-20} rating {q.Rating,5}  waiting {(now - q.JoinedAtMs) / 1000}s"));
+            var lines = new List<string> { $"Queue of {arena.Name} ({arena.Id}) at {Time(Store.Now)}", $"{waiting.Count} waiting", "" };
+            lines.AddRange(waiting.Select(q => $"{q.Gamemode,-12} {names.GetValueOrDefault(q.Uuid, q.Uuid),-20} rating {q.Rating,5}  since {Time(q.JoinedAtMs)}"));
             var last = Restarts.LastOrDefault(r => r.ArenaId == arenaId);
             if (last != null)
-                lines.Add($"{Environment.NewLine}Last restarted {DateTimeOffset.FromUnixTimeMilliseconds(last.AtMs):yyyy-MM-dd HH:mm:ss} UTC by {names.GetValueOrDefault(last.By, last.By)}");
+                lines.Add($"{Environment.NewLine}Last restarted {Time(last.AtMs)} by {names.GetValueOrDefault(last.By, last.By)}");
             return string.Join(Environment.NewLine, lines);
         });
 }
