@@ -23,6 +23,7 @@ public partial class MissionControlPage : UserControl
         _shell = this;
         var user = AuthManager.CurentUser;
         var rights = user.SystemPermissions;
+        Register("ARENAS", user.ArenaSettingsEditableScope().Count > 0, () => new SubPages.ArenasPage());
 
         if (_pages.Count > 0)
             NavigateTo(_pages.Keys.First());
