@@ -146,7 +146,7 @@ namespace QuabeVio.MissionControl.Elements
                 {
                     // An empty result string means success; anything else is shown to the user as
                     // the error text.
-                    string result = await LaddersApi.WipeLadder(AuthManager.CurentUser.AuthInfo(), ArenaId, gamemode.Name);
+                    string result = await LaddersApi.WipeLadder(AuthManager.CurentUser.AuthInfo(), ArenaId, gamemodeEditor.FieldValue.Name);
                     if (result == "")
                     {
                         PopupVisualizer.ShowPopup(new MessagePopup("LADDERS WIPED SUCCESSFULY", "The ladder for this gamemode has now been wiped!", false));
@@ -173,7 +173,7 @@ namespace QuabeVio.MissionControl.Elements
                 }
                 // The editor value is only updated after the server accepts it, so a rejected
                 // schedule is not shown as saved.
-                var result = await LaddersApi.SetSeasonConfig(AuthManager.CurentUser.AuthInfo(), ArenaId, gamemode.Name, cfg);
+                var result = await LaddersApi.SetSeasonConfig(AuthManager.CurentUser.AuthInfo(), ArenaId, gamemodeEditor.FieldValue.Name, cfg);
                 if (result == "")
                 {
                     gamemodeEditor.SeasonConfigValue = cfg;

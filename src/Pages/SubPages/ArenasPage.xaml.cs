@@ -287,6 +287,8 @@ namespace QuabeVio.MissionControl.Pages.SubPages
                     };
                     entry.OnMovedUp = () =>
                     {
+                        foreach (VirtualList list in arenaCategories.Children.OfType<VirtualList>().Where(x => x != categoryList)) list.SelectedEntryIndex = -1;
+
                         ArenaInfo removing = ArenaDatabase.Arenas[entry.Index];
                         // moveTo is the previous arena of the same category. Inserting at its
                         // index puts this one just before it. Example: category arenas at 2 and 5,
@@ -315,6 +317,9 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             categoryHeader.OnAdd += (_, __) =>
             {
                 // New arenas land inside their own category, at the end of it, instead of at the bottom of the whole list mixed into somebody else's.
+                // The open arena goes back into the list and the editor closes first, so no selection still points at a slot the insertion moves.
+                foreach (VirtualList list in arenaCategories.Children.OfType<VirtualList>()) list.SelectedEntryIndex = -1;
+                options.Visibility = Visibility.Hidden;
                 int lastInCategory = ArenaDatabase.Arenas.FindLastIndex(x => x.CategoryId == category.Id);
                 // Example: this category's last arena at index 4 puts the new one at 5. An empty
                 // category appends at the end.
