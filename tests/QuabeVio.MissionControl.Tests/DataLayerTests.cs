@@ -56,7 +56,7 @@ public class DataLayerTests
         await TestSession.SignIn();
         await AccountDatabase.Reload();
         await IssueDatabase.EnsureLoaded();
-        Assert.Equal(new[] { "iss-0002", "iss-0004", "iss-0001", "iss-0003" }, IssueDatabase.Issues.Select(i => i.Id));
+        Assert.Equal(new[] { "iss-0006", "iss-0005", "iss-0002", "iss-0004", "iss-0001", "iss-0003" }, IssueDatabase.Issues.Select(i => i.Id));
         Assert.Contains("bjorn_iron", IssueDatabase.IssueQueryTags["iss-0001"]);
         Assert.Contains("dodged_match_lobby", IssueDatabase.IssueQueryTags["iss-0001"]);
 
