@@ -3,6 +3,9 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using QuabeVio.MissionControl.Database;
 using QuabeVio.MissionControl.Logic;
+using QuabeVio.MissionControl.Pages.SubPages;
+using QuabeVio.Shared.API;
+using QuabeVio.Shared.Data.Accounts;
 
 namespace QuabeVio.MissionControl.Pages;
 
@@ -23,6 +26,13 @@ public partial class MissionControlPage : UserControl
         _shell = this;
         var user = AuthManager.CurentUser;
         var rights = user.SystemPermissions;
+        Register("OVERVIEW", user.HasPermissionsForMissionControl(), () => new OverviewPage());
+        Register("SERVERS", rights.EditServers, () => new ServersPage());
+        Register("LIVE GAMES", rights.EditServers, () => new LiveGamesPage());
+        Register("STATUS BANNER", rights.EditServers, () => new StatusBannerPage());
+        Register("STATISTICS", rights.ViewStats, () => new StatisticsPage());
+        Register("ISSUES", rights.EditIssues, () => new IssuesPage());
+        Register("AUDIT", rights.EditAccounts, () => new AuditPage());
 
         if (_pages.Count > 0)
             NavigateTo(_pages.Keys.First());
@@ -59,6 +69,32 @@ public partial class MissionControlPage : UserControl
         if (_shell == null || !_shell._badges.TryGetValue(key, out var badge)) return;
         badge.Text = count.ToString();
         badge.Visibility = count > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>Each queue's count goes to the badge of the page that works it.</summary>
+    public static void UpdateActionBadges(AdminActionSummary summary)
+    {
+        foreach (var page in summary.Items.GroupBy(i => i.McNavKey))
+            SetBadge(page.Key, page.Sum(i => i.Count));
+    }
+
+    public static void UpdateIssuesBadge(int count) => SetBadge("ISSUES", count);
+
+    public static void UpdateReportsBadge(int openPlayerReports, int openReplayReports)
+    {
+        SetBadge("REPORTS", openPlayerReports);
+        SetBadge("REPLAY REPORTS", openReplayReports);
+    }
+
+    /// <summary>Refetches the unfiltered board for the badges; a failure leaves them as they are.</summary>
+    public static async Task RefreshActionBadgesAsync()
+    {
+        try
+        {
+            var summary = await AdminActionsApi.GetFiltered(AuthManager.CurentUser.AuthInfo(), "", "");
+            _shell?.Dispatcher.Invoke(() => UpdateActionBadges(summary));
+        }
+        catch { }
     }
 
     private void OnSignOut(object sender, RoutedEventArgs e)
