@@ -54,7 +54,7 @@ namespace QuabeVio.MissionControl.Elements
 		{
 			// The new value is the inverse of the last loaded state, so a stale state sends the
 			// wrong toggle; Reload then shows the server's actual state.
-			await ManagementApi.SetNewSessionsEnabled(AuthManager.CurentUser.AuthInfo(), !ServerDiagnosticInfo.NewSessionsDisabled);
+			await ManagementApi.SetNewSessionsEnabled(AuthManager.CurentUser.AuthInfo(), ServerDiagnosticInfo.NewSessionsDisabled);
 			Reload();
 		}
 		private async void OnEnableDisableMaintenanceModeClicked(object sender, RoutedEventArgs e)

@@ -30,12 +30,18 @@ namespace QuabeVio.MissionControl.Pages.SubPages
         private bool _isLoading;
         private string _countryGameFilter = "";
 
-        public StatisticsPage() => InitializeComponent();
+        public StatisticsPage()
+        {
+            InitializeComponent();
+            // A hidden page stops polling; OnLoaded starts again on the live tab.
+            Unloaded += (_, _) => StopNowRefreshTimer();
+        }
 
         private async void OnLoaded(object sender,
             RoutedEventArgs e)
         {
             // Loading always starts on the live tab, whatever tab was selected before.
+            StopNowRefreshTimer();
             _activeTab = "NOW";
             await SwitchToTab(_activeTab);
         }
@@ -169,6 +175,8 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             catch (Exception ex) { Console.WriteLine($"[stats-now] fetch failed: {ex.Message}"); }
 
             if (isFirstRender) ShowLoading(false);
+            // A tick that ends after the user moved to another tab must not draw over it.
+            if (_activeTab != "NOW") return;
 
             if (snap == null)
             {
