@@ -16,7 +16,7 @@ public static class StatisticsTabBuilders
     public static Func<string?, Task>? OnCountryGameFilterChanged { get; set; }
 
     public static UIElement BuildErrorCard(string message) =>
-        Card("COULDN'T LOAD", [(message + " Pick the tab again to retry.", "")]);
+        Card("COULDN'T LOAD", [(message, "")]);
 
     public static UIElement BuildNow(AdminStatsNow s) => Page(
         Card("RIGHT NOW", [("Players online", N(s.PlayersOnline)), ("Open sessions", N(s.OpenSessions)),
