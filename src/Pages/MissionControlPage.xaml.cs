@@ -83,7 +83,7 @@ public partial class MissionControlPage : UserControl
     public static void UpdateReportsBadge(int openPlayerReports, int openReplayReports)
     {
         SetBadge("REPORTS", openPlayerReports);
-        SetBadge("REPLAY REPORTS", openReplayReports);
+        SetBadge("REPLAYS", openReplayReports);
     }
 
     /// <summary>Refetches the unfiltered board for the badges; a failure leaves them as they are.</summary>
