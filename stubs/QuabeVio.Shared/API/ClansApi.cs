@@ -47,7 +47,7 @@ public static partial class ClansApi
     /// <summary>The arenas whose config sets up clan wars.</summary>
     private static List<SeasonArena> ClanWarArenas() => Store.Table<ArenaInfo>("arenas").Where(a =>
     {
-        try { return JObject.Parse(string.IsNullOrEmpty(a.Config) ? "{}" : a.Config)["ClanWars"] is JObject; }
+        try { return JObject.Parse(string.IsNullOrEmpty(a.Config) ? "{}" : a.Config)["ClanWars"] is JObject clanWars && (bool?)clanWars["Enabled"] == true; }
         catch (JsonException) { return false; }
     }).Select(a => new SeasonArena { Id = a.Id, Name = a.Name }).ToList();
 
