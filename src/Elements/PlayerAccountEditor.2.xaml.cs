@@ -52,6 +52,9 @@ namespace QuabeVio.MissionControl.Elements
         public PlayerAccountEditor()
         {
             InitializeComponent();
+            // The penalty filters start with every kind shown (set here, as ticking them in the
+            // XAML would run their handler before the other boxes exist).
+            penaltyFilterBans.IsChecked = penaltyFilterTimeouts.IsChecked = penaltyFilterLifts.IsChecked = penaltyFilterOther.IsChecked = true;
             // Each country name is both the option key and its label.
             country.Options = CountryDatabase.Countries.Select(x => new KeyValuePair<string, string>(x, x)).ToList();
             // Anonymous grant starts switched on.
@@ -73,7 +76,7 @@ namespace QuabeVio.MissionControl.Elements
             // The uuid is captured before the await, so the server call targets the account shown
             // at click time.
             string targetUuid = uuid.FieldValue;
-            string result = await ClansApi.AdminSetCreateWaived(AuthManager.CurentUser.AuthInfo(), targetUuid, clanCreateWaivedEditor.FieldValue);
+            var result = await ClansApi.AdminSetCreateWaived(AuthManager.CurentUser.AuthInfo(), targetUuid, clanCreateWaivedEditor.FieldValue);
             ReportClanWars(result, targetUuid);
         }
 
@@ -98,7 +101,7 @@ namespace QuabeVio.MissionControl.Elements
                 try { await QuabeVio.MissionControl.Database.ArenaDatabase.EnsureLoaded(); }
                 catch { }
                 // Orphan arena ids fall back to a generic label, same as elsewhere.
-                arenaNames = AdminLabels.ArenaLabelMap(includeDisabled: false);
+                arenaNames = AdminLabels.ArenaLabelMap();
                 // Marshals onto the UI thread, because the awaits above may resume off it.
                 Dispatcher.Invoke(() =>
                 {

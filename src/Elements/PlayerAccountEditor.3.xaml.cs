@@ -506,7 +506,7 @@ public partial class PlayerAccountEditor
                     // The popup callback does the work, so the button handler itself finishes at
                     // once.
                     return Task.CompletedTask;
-                }));
+                }, new SolidColorBrush(Color.FromRgb(0xFF, 0x8C, 0x8C))));
             }
 
             if (rec.Medals.Count > 0)

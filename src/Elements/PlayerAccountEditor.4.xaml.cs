@@ -388,7 +388,7 @@ namespace QuabeVio.MissionControl.Elements
                     LoadingPopup loading = new LoadingPopup();
                     PopupVisualizer.ShowPopup(loading);
 
-                    _ = Task.Run(async () =>
+                    Task.Run(async () =>
                     {
                         await ManagementApi.UnbanIp(AuthManager.CurentUser.AuthInfo(), ip);
                         Dispatcher.Invoke(() => loading.Dismiss());
@@ -440,7 +440,7 @@ namespace QuabeVio.MissionControl.Elements
                     LoadingPopup loading = new LoadingPopup();
                     PopupVisualizer.ShowPopup(loading);
 
-                    _ = Task.Run(async () =>
+                    Task.Run(async () =>
                     {
                         await ManagementApi.UnbanDevice(AuthManager.CurentUser.AuthInfo(), deviceId);
                         Dispatcher.Invoke(() => loading.Dismiss());
@@ -482,7 +482,7 @@ namespace QuabeVio.MissionControl.Elements
                     loginRecordsStack.Visibility = Visibility.Collapsed;
                     playLocationsList.Children.Clear();
 
-                    _ = Task.Run(async () =>
+                    Task.Run(async () =>
                     {
                         await ManagementApi.ClearLoginRecords(AuthManager.CurentUser.AuthInfo(), accountUuid, alsoFromRelated);
                         Dispatcher.Invoke(() => loading.Dismiss());

@@ -26,7 +26,7 @@ public partial class PlayerAccountEditor : UserControl
     /// <summary>
     /// Renders a millisecond timestamp as a UTC "yyyy-MM-dd HH:mm" string.
     /// </summary>
-    internal static string HumanizeTimestamp(long ms) => ms <= 0
+    internal static string FormatDateTime(long ms) => ms <= 0
         ? string.Empty
         : DateTimeOffset.FromUnixTimeMilliseconds(ms).UtcDateTime.ToString("yyyy-MM-dd HH:mm");
 }

@@ -1,8 +1,11 @@
 using QuabeVio.MissionControl.Database;
+using QuabeVio.MissionControl.Logic;
 using QuabeVio.Shared.Data.Accounts;
 using QuabeVio.Shared.Data.Applications;
 using QuabeVio.Shared.Data.Arenas;
 using QuabeVio.Shared.Utils;
+using QuabeVio.SharedUi.Elements;
+using QuabeVio.SharedUi.Elements.BuiltInPopups;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -28,7 +31,7 @@ public partial class PlayerAccountEditor : UserControl
     private const string PenaltyKindLift = "lift";
     private const string PenaltyKindOther = "other";
 
-    public PlayerAccount? FieldValue
+    public PlayerAccount FieldValue
     {
         get
         {
@@ -58,6 +61,9 @@ public partial class PlayerAccountEditor : UserControl
         }
         set
         {
+            // The previous player's sanctions must not drive this player's buttons until the
+            // new ones arrive.
+            _sanctions = new();
             // Reset the reveal state so the next account's password and email don't open already
             // revealed.
             password.Foreground = Brushes.White;
@@ -299,6 +305,26 @@ public partial class PlayerAccountEditor : UserControl
             // Donor panel reset + fetch state for the new account.
             RenderDonorState(default);
             RefreshDonorState(value.Uuid);
+        }
+    }
+
+    /// <summary>Visible (the read-only note shows, Apply Changes greys out) when the user may not edit accounts.</summary>
+    public Visibility ReadOnlyVisibility => AuthManager.CurentUser.SystemPermissions.EditAccounts ? Visibility.Collapsed : Visibility.Visible;
+
+    private async void OnSaveChanges(object sender, RoutedEventArgs e)
+    {
+        var loadingPopup = new LoadingPopup();
+        PopupVisualizer.ShowPopup(loadingPopup);
+        try
+        {
+            var account = FieldValue;
+            if (await AccountDatabase.UpdateAccount(account))
+                AdminUi.Toast((string.IsNullOrEmpty(account.DisplayName) ? "Player" : account.DisplayName) + " saved.",
+                    AdminUi.ToastKind.Success);
+        }
+        finally
+        {
+            loadingPopup.Dismiss();
         }
     }
 }

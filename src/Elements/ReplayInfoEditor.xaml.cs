@@ -461,9 +461,9 @@ public partial class ReplayInfoEditor : UserControl
 	private void OnDeleteComment(ReplayCommentEditor commentEditor)
 	{
 		comments.Children.Remove(commentEditor);
-		// The comment list is rebuilt from the editors still shown. The saved list therefore
-		// matches the screen, in the display order, which is reversed from storage.
-		_fieldValue.Comments = [.. comments.Children.OfType<ReplayCommentEditor>().Select(x => x.CommentData)];
+		// The comment list is rebuilt from the editors still shown, turned back from the display
+		// order (newest first) into the stored order.
+		_fieldValue.Comments = [.. comments.Children.OfType<ReplayCommentEditor>().Select(x => x.CommentData).Reverse()];
 		var loading = new LoadingPopup();
 		PopupVisualizer.ShowPopup(loading);
 		var x = FieldValue;

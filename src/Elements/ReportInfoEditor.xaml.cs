@@ -256,6 +256,9 @@ namespace QuabeVio.MissionControl.Elements
         public ReportInfoEditor()
         {
             InitializeComponent();
+            issuingPlayer.OnShouldShowPlayerProfile = OnShouldShowIssuingPlayerProfile;
+            accusedPlayer.OnShouldShowPlayerProfile = OnShouldShowAccusedPlayerProfile;
+            claimedWinner.OnShouldShowPlayerProfile = OnShouldShowClaimedWinnerProfile;
         }
 
         static PlayerAccountPublicInfo ResolvePlayer(string uuid) => AdminLabels.PublicInfoOf(uuid);
@@ -616,7 +619,7 @@ namespace QuabeVio.MissionControl.Elements
             var timeline = new MatchTimelinePanel(
                 () => QuabeVio.Shared.API.MatchesApi.GetForReport(
                     QuabeVio.MissionControl.Logic.AuthManager.CurentUser.AuthInfo(), reportId),
-                showReplayLinks: true);
+                openIncidents: true);
             reportMatchesHost.Children.Add(timeline);
             timeline.Reload();
         }

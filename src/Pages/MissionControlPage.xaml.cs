@@ -3,6 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using QuabeVio.MissionControl.Database;
 using QuabeVio.MissionControl.Logic;
+using QuabeVio.MissionControl.Pages.SubPages;
+using QuabeVio.Shared.Data.Reports;
 
 namespace QuabeVio.MissionControl.Pages;
 
@@ -17,6 +19,12 @@ public partial class MissionControlPage : UserControl
     private readonly Dictionary<string, Button> _buttons = new();
     private readonly Dictionary<string, TextBlock> _badges = new();
 
+    // The live pages other parts of the program reach; null when the user does not have the page.
+    public static AccountsPage? PlayersPage { get; private set; }
+    public static ReportsPage? ReportsPage { get; private set; }
+    public static ReplayReportsPage? ReplayReportsPage { get; private set; }
+    public static ReplaysPage? ReplaysPage { get; private set; }
+
     public MissionControlPage()
     {
         InitializeComponent();
@@ -24,6 +32,13 @@ public partial class MissionControlPage : UserControl
         var user = AuthManager.CurentUser;
         var rights = user.SystemPermissions;
 
+        Register("PLAYERS", rights.EditAccounts, () => PlayersPage = new AccountsPage());
+        Register("REPORTS", rights.EditReports, () => ReportsPage = new ReportsPage());
+        Register("REPLAY REPORTS", rights.EditReports, () => ReplayReportsPage = new ReplayReportsPage());
+        Register("REPLAYS", rights.EditReplays, () => ReplaysPage = new ReplaysPage());
+        Register("APPEALS", rights.EditReports, () => new AppealsPage());
+        Register("FEEDBACK", rights.EditReports, () => new FeedbackPage());
+        Register("WORKSHOP REQUESTS", rights.EditReports, () => new WorkshopRequestsPage());
         if (_pages.Count > 0)
             NavigateTo(_pages.Keys.First());
     }
@@ -54,6 +69,29 @@ public partial class MissionControlPage : UserControl
             button.Background = (Brush)_shell.FindResource(k == key ? "AccentBrush" : "Surface2Brush");
     }
 
+    /// <summary>
+    /// A report changed status or archive state: the report lists filter again and the sidebar counts
+    /// the open reports again.
+    /// </summary>
+    public static void QueueChanged()
+    {
+        if (_shell == null) return;
+        ReportsPage?.reports.FilterUpdated();
+        ReplayReportsPage?.reports.FilterUpdated();
+        (_shell._pages.GetValueOrDefault("APPEALS") as AppealsPage)?.reports.FilterUpdated();
+        (_shell._pages.GetValueOrDefault("FEEDBACK") as FeedbackPage)?.reports.FilterUpdated();
+        (_shell._pages.GetValueOrDefault("WORKSHOP REQUESTS") as WorkshopRequestsPage)?.reports.FilterUpdated();
+        RecountReportBadges();
+    }
+
+    // Open player reports go to the REPORTS badge and open replay reports to the REPLAYS badge, counted
+    // as OverviewPage counts them.
+    private static void RecountReportBadges()
+    {
+        SetBadge("REPORTS", ReportsDatabase.Reports.Count(r => ReportQueue.AdminToDo(r) && ReportQueue.IsPlayerReport(r)));
+        SetBadge("REPLAYS", ReportsDatabase.Reports.Count(r => ReportQueue.AdminToDo(r) && ReportQueue.IsReplayReport(r)));
+    }
+
     private static void SetBadge(string key, int count)
     {
         if (_shell == null || !_shell._badges.TryGetValue(key, out var badge)) return;
@@ -66,6 +104,10 @@ public partial class MissionControlPage : UserControl
         AuthManager.SignOut();
         SessionData.ClearAll();
         _shell = null;
+        PlayersPage = null;
+        ReportsPage = null;
+        ReplayReportsPage = null;
+        ReplaysPage = null;
         MainWindow.Instance.content.Child = new SignInPage();
     }
 }
