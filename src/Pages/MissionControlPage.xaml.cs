@@ -54,6 +54,8 @@ public partial class MissionControlPage : UserControl
         Register("FEATURED STREAMERS", rights.EditAccounts, () => new FeaturedStreamersPage());
         Register("SEASONAL THEMES", user.GetAdminRank() >= AdminRank.EventAdmin, () => new SeasonalThemesPage());
         Register("XP EVENTS", user.GetAdminRank() >= AdminRank.Moderator, () => new XpEventsPage());
+        Register("EVENT PRIZES", user.GetAdminRank() >= AdminRank.Admin, () => new EventPrizesPage());
+        Register("CHAT", rights.ViewChatLogs, () => new ChatPage());
 
         if (_pages.Count > 0)
             NavigateTo(_pages.Keys.First());
