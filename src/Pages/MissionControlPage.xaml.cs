@@ -57,9 +57,15 @@ public partial class MissionControlPage : UserControl
         Register("EVENT PRIZES", user.GetAdminRank() >= AdminRank.Admin, () => new EventPrizesPage());
         Register("CHAT", rights.ViewChatLogs, () => new ChatPage());
 
-        // Community and commerce. Each flag is the right the page's own refusals name.
+        // Community and commerce. Each flag is the right the page's own refusals name; tournament organisers get TOURNAMENTS.
+        Register("TOURNAMENTS", user.MayOrganizeTournaments(), () => new TournamentApprovalPage());
+        Register("DONATIONS", rights.EditAccounts, () => new DonationsPage());
+        Register("EMAIL CHANGES", rights.EditAccounts, () => new EmailChangesPage());
+        Register("CUSTOM GAMES", rights.EditCampaigns, () => new CustomGamesPage());
+        Register("WORKSHOP APPROVALS", rights.WorkshopAdmin, () => new WorkshopApprovalsPage());
         Register("API ACCESS", rights.EditServers, () => new ApiAccessPage());
         Register("APPS", user.AppEditPermissions.Count > 0, () => new AppsPage());
+        Register("DODGES", rights.EditReplays, () => new DodgesPage());
 
         if (_pages.Count > 0)
             NavigateTo(_pages.Keys.First());
