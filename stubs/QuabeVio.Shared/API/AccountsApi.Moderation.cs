@@ -62,7 +62,7 @@ public static partial class AccountsApi
     public static Task SetAdminNote(PlayerAuthenticationInfo auth, string uuid, string note) =>
         Store.Run(auth, false, caller =>
         {
-            if (!Accounts.Any(a => a.Uuid == uuid)) return false;
+            if (!Exists(uuid)) return false;
             Notes.RemoveAll(n => n.Uuid == uuid);
             if ((note ?? "").Trim() != "")
                 Notes.Add(new AdminNote { Uuid = uuid, Note = note!, UpdatedAt = Store.Now, UpdatedBy = caller.Uuid });

@@ -33,7 +33,7 @@ public static partial class AchievementsApi
     private static List<EarnedAchievement> Earned => Store.Table<EarnedAchievement>("achievements_earned");
 
     private static bool Known(string uuid, string achievementId) =>
-        Store.Table<PlayerAccount>("accounts").Any(a => a.Uuid == uuid) && Catalogue.Any(a => a.Id == achievementId);
+        AccountsApi.Exists(uuid) && Catalogue.Any(a => a.Id == achievementId);
 
     /// <summary>The whole catalogue, grouped by family in catalogue order, marked with what the player earned.</summary>
     public static Task<List<AdminAchievementRow>> GetAdminForPlayer(PlayerAuthenticationInfo auth, string uuid) =>

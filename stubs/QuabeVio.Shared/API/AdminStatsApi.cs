@@ -17,8 +17,6 @@ public static class AdminStatsApi
     private static List<PlayerAccount> Accounts => Store.Table<PlayerAccount>("accounts");
     private static List<ArenaInfo> Arenas => Store.Table<ArenaInfo>("arenas");
 
-    private static long DateOf(ReplayInfo replay) => long.TryParse(replay.Date, out var ms) ? ms : 0;
-
     // Games that were played, not dodge records.
     private static IEnumerable<ReplayInfo> Played => ReplaysApi.Replays.Where(r => !r.IsDodgeRecord());
 
@@ -56,7 +54,7 @@ public static class AdminStatsApi
     public static Task<AdminStatsEngagement?> GetEngagement(PlayerAuthenticationInfo auth, string gameFilter) =>
         Store.Run<AdminStatsEngagement?>(auth, null, caller =>
         {
-            var recent = Played.Where(r => DateOf(r) >= Store.Now - 30 * Day).ToList();
+            var recent = Played.Where(r => MatchesApi.DateOf(r) >= Store.Now - 30 * Day).ToList();
             string GameOf(ReplayInfo r) => Arenas.FirstOrDefault(a => a.Id == r.ArenaId).Game ?? "";
             List<string> PlayersOf(IEnumerable<ReplayInfo> replays) =>
                 replays.SelectMany(r => r.Players.Where(p => p.IsCompetitor()).Select(p => p.PlayerAccountUuid)).Distinct().ToList();
@@ -97,7 +95,7 @@ public static class AdminStatsApi
             return new AdminStatsContent
             {
                 ReplaysTotal = archived.Count,
-                ReplaysLast30Days = archived.Count(r => DateOf(r) >= Store.Now - 30 * Day),
+                ReplaysLast30Days = archived.Count(r => MatchesApi.DateOf(r) >= Store.Now - 30 * Day),
                 TopArenasByReplays = Top(archived.Select(r => r.ArenaId)),
                 TopWorkshopGuidsByArchiveCount = Top(archived.Select(PatchOf).Where(g => g != "")),
             };

@@ -33,8 +33,6 @@ public static partial class ClansApi
 
     internal static List<ClanWarPlayerRecord> Records => Store.Table<ClanWarPlayerRecord>("clan_war_records");
 
-    private static bool IsAccount(string uuid) => Store.Table<PlayerAccount>("accounts").Any(a => a.Uuid == uuid);
-
     /// <summary>The player's stored record, made when there is none yet.</summary>
     private static ClanWarPlayerRecord RecordOf(string uuid)
     {
@@ -55,7 +53,7 @@ public static partial class ClansApi
     public static Task<ClanWarPlayerRecord?> AdminPlayerRecord(PlayerAuthenticationInfo auth, string uuid) =>
         Store.Run<ClanWarPlayerRecord?>(auth, null, caller =>
         {
-            if (!IsAccount(uuid)) return null;
+            if (!AccountsApi.Exists(uuid)) return null;
             var now = Store.Now;
             var record = Store.Copy(Records.FirstOrDefault(r => r.Uuid == uuid) ?? new ClanWarPlayerRecord { Uuid = uuid });
             record.ActiveBans = record.ActiveBans.Where(b => b.UntilMs > now).ToList();
@@ -73,7 +71,7 @@ public static partial class ClansApi
     public static Task<ClanResult> AdminBan(PlayerAuthenticationInfo auth, string arenaId, string uuid, int hours, string reason) =>
         Store.Run(auth, ClanResult.Fail("clans.errNoPermission"), caller =>
         {
-            if (!IsAccount(uuid)) return ClanResult.Fail("clans.errNotFound", uuid);
+            if (!AccountsApi.Exists(uuid)) return ClanResult.Fail("clans.errNotFound", uuid);
             var record = RecordOf(uuid);
             var now = Store.Now;
             if (hours == 0 && string.IsNullOrEmpty(reason))
@@ -98,7 +96,7 @@ public static partial class ClansApi
     public static Task<ClanResult> AdminSetMedal(PlayerAuthenticationInfo auth, string uuid, string badge, string source, bool on) =>
         Store.Run(auth, ClanResult.Fail("clans.errNoPermission"), caller =>
         {
-            if (!IsAccount(uuid)) return ClanResult.Fail("clans.errNotFound", uuid);
+            if (!AccountsApi.Exists(uuid)) return ClanResult.Fail("clans.errNotFound", uuid);
             var record = RecordOf(uuid);
             if (!on)
                 return record.Medals.RemoveAll(m => m.Badge == badge && m.Source == source) > 0 ? ClanResult.Done() : ClanResult.Fail("clans.errNoMedal", badge);
@@ -111,7 +109,7 @@ public static partial class ClansApi
     public static Task<ClanResult> AdminSetCreateWaived(PlayerAuthenticationInfo auth, string uuid, bool waived) =>
         Store.Run(auth, ClanResult.Fail("clans.errNoPermission"), caller =>
         {
-            if (!IsAccount(uuid)) return ClanResult.Fail("clans.errNotFound", uuid);
+            if (!AccountsApi.Exists(uuid)) return ClanResult.Fail("clans.errNotFound", uuid);
             RecordOf(uuid).CreateWaived = waived;
             return ClanResult.Done();
         });

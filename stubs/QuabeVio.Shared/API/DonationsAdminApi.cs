@@ -24,7 +24,7 @@ public static partial class DonationsAdminApi
     public static Task<bool> Grant(PlayerAuthenticationInfo auth, string uuid, int months, int amountCents, bool anonymous) =>
         Store.Run(auth, false, caller =>
         {
-            if (months <= 0 || months > MaxGrantMonths || amountCents < 0 || !Store.Table<PlayerAccount>("accounts").Any(a => a.Uuid == uuid)) return false;
+            if (months <= 0 || months > MaxGrantMonths || amountCents < 0 || !AccountsApi.Exists(uuid)) return false;
             int index = Subscriptions.FindIndex(s => s.Uuid == uuid);
             var subscription = index < 0 ? new DonorSubscription { Uuid = uuid } : Subscriptions[index];
             subscription.Tier2UntilMs = Math.Max(Store.Now, subscription.Tier2UntilMs) + months * 30 * UnixMs.Day;
