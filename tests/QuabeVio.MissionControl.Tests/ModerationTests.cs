@@ -62,7 +62,7 @@ public class ModerationTests
     }
 
     [Fact]
-    public async Task ClosingACaseResolvesTheAnchorAndItsMembers()
+    public async Task ClosingACaseResolvesTheAnchorAndItsMembersStillInTheQueue()
     {
         await LoadReports();
 
@@ -70,6 +70,12 @@ public class ModerationTests
         Assert.All(new[] { "rpt-0003", "rpt-0008" }, id => Assert.True(Report(id).Resolved));
         Assert.Equal("dismissed", Report("rpt-0008").Status);
         Assert.Equal(-1, await ReportsDatabase.CloseCase("rpt-0004", "shrugged", new(), ""));
+
+        // A ruling already made stays as it is: only the open member changes, then nothing is left to close.
+        Assert.Equal(1, await ReportsDatabase.CloseCase("rpt-0003", "handled", new() { "rpt-0008", "rpt-0009" }, ""));
+        Assert.Equal("dismissed", Report("rpt-0008").Status);
+        Assert.Single(Report("rpt-0003").Actions);
+        Assert.Equal(0, await ReportsDatabase.CloseCase("rpt-0003", "handled", new() { "rpt-0009" }, ""));
     }
 
     [Fact]

@@ -40,7 +40,7 @@ public static partial class ReportsApi
 
     private static string StatusFor(string verb) => verb == "dismissed" ? "dismissed" : "handled";
 
-    /// <summary>Resolves the anchor and its member reports the same way and answers the rows that changed; null on failure.</summary>
+    /// <summary>Resolves the anchor and its member reports still in the queue the same way and answers the rows that changed; null on failure.</summary>
     public static Task<List<ReportInfo>?> CloseCase(PlayerAuthenticationInfo auth, string anchorId, string verb, List<string> memberIds, string note, string? groupId) =>
         Store.Run<List<ReportInfo>?>(auth, null, caller =>
         {
@@ -56,7 +56,7 @@ public static partial class ReportsApi
         foreach (var id in ids.Distinct())
         {
             int index = Reports.FindIndex(r => r.Id == id);
-            if (index < 0) continue;
+            if (index < 0 || !ReportQueue.InQueue(Reports[index])) continue;
             var report = Reports[index];
             report.Status = status;
             report.Resolved = true;
