@@ -22,6 +22,23 @@ public class CoreDataTests
         Assert.Equal(1, AccountDatabase.IndexOfUuid(bjorn));
         Assert.Contains("bjornthebold", AccountDatabase.AccountQueryTags[bjorn]);
         Assert.Equal(new[] { Uuid("DaraNight") }, AccountDatabase.AccountAltAccounts[bjorn]);
+        // A device last shared longer ago than the link window is an older link, not an alt.
+        Assert.Empty(AccountDatabase.AccountAltAccounts[Uuid("AnaStorm")]);
+    }
+
+    [Fact]
+    public async Task APlayerSuspendedFromThisProgramListsAsSuspended()
+    {
+        await TestSession.SignIn();
+        await AccountDatabase.Reload();
+        var chen = Uuid("ChenLi");
+        Assert.Equal(-1, AccountDatabase.ByUuid(chen).SuspendedUntil);
+
+        // What SuspendPlayerPopup sends for a 24-hour app-wide ban on the account alone.
+        await ManagementApi.IssueModerationAction(AuthManager.CurentUser.AuthInfo(), chen, new() { "account" }, "app", new(), "cheating", "Cheating.", "",
+            "ban", 24, new() { chen }, null, null, null);
+        await AccountDatabase.Reload();
+        Assert.True(AccountDatabase.ByUuid(chen).SuspendedUntil > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
     }
 
     [Fact]
@@ -41,8 +58,8 @@ public class CoreDataTests
         Assert.Empty(AccountDatabase.ByUuid(ana).LoginRecords);
 
         var full = await AccountDatabase.EnsureFullDetail(ana);
-        Assert.Single(full.LoginRecords);
-        Assert.Single(AccountDatabase.ByUuid(ana).LoginRecords);
+        Assert.Equal(2, full.LoginRecords.Count);
+        Assert.Equal(2, AccountDatabase.ByUuid(ana).LoginRecords.Count);
         Assert.Equal(6, AccountDatabase.Accounts.Count);
 
         // A hydrated account is served from the list, not fetched again.

@@ -69,9 +69,14 @@ public static partial class AccountsApi
             return true;
         });
 
-    /// <summary>The full address; "" when the account is unknown.</summary>
+    /// <summary>The full address, read into the audit log; "" when the account is unknown.</summary>
     public static Task<string> RevealEmail(PlayerAuthenticationInfo auth, string uuid) =>
-        Store.Run(auth, "", caller => Accounts.FirstOrDefault(a => a.Uuid == uuid).Email ?? "");
+        Store.Run(auth, "", caller =>
+        {
+            var email = Accounts.FirstOrDefault(a => a.Uuid == uuid).Email ?? "";
+            if (email != "") AdminAuditApi.Write(caller.DisplayName, "reveal_email", uuid, "");
+            return email;
+        });
 
     /// <summary>"ok", or why the handle was not saved. "" clears it.</summary>
     public static Task<string> SetDiscordHandle(PlayerAuthenticationInfo auth, string uuid, string handle) =>

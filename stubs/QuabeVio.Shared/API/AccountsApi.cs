@@ -1,4 +1,5 @@
 // Stand-in for the backend's account endpoints, answered from the in-process store.
+using QuabeVio.Shared.Data;
 using QuabeVio.Shared.Data.Accounts;
 
 namespace QuabeVio.Shared.API;
@@ -24,14 +25,26 @@ public static partial class AccountsApi
         return account;
     }
 
-    /// <summary>Accounts that shared an IP address or a device with this one; alt-immune accounts are left out both ways.</summary>
+    /// <summary>
+    /// Accounts that shared an IP address or a device with this one inside the link window; older links are only listed
+    /// on request (ManagementApi.GetBanTargets). Alt-immune accounts are left out both ways.
+    /// </summary>
     internal static List<string> AltsOf(PlayerAccount account)
     {
         if (account.IsAltImmune) return new List<string>();
-        var mine = account.LoginRecords.SelectMany(r => new[] { "ip:" + r.IpAddress, "device:" + r.DeviceId }).Where(k => k.Length > 7 && !k.EndsWith(":")).ToHashSet();
+        var windowStart = Store.Now - ManagementApi.LinkWindowDays * UnixMs.Day;
+        var mine = account.LoginRecords.Where(r => r.Date >= windowStart).SelectMany(r => new[] { "ip:" + r.IpAddress, "device:" + r.DeviceId }).Where(k => k.Length > 7 && !k.EndsWith(":")).ToHashSet();
         return Accounts.Where(a => a.Uuid != account.Uuid && !a.IsAltImmune
-                && a.LoginRecords.Any(r => mine.Contains("ip:" + r.IpAddress) || mine.Contains("device:" + r.DeviceId)))
+                && a.LoginRecords.Any(r => r.Date >= windowStart && (mine.Contains("ip:" + r.IpAddress) || mine.Contains("device:" + r.DeviceId))))
             .Select(a => a.Uuid).ToList();
+    }
+
+    /// <summary>The stored suspension, or the end of the live app-wide bans on the account when that is later; -2 for good.</summary>
+    private static long SuspendedUntilOf(PlayerAccount account)
+    {
+        var now = Store.Now;
+        var bans = ManagementApi.Actions.Where(a => a.Kind == "ban" && a.Scope == "app" && a.SubjectType == "account" && a.SubjectValue == account.Uuid && a.IsActiveAt(now)).ToList();
+        return account.SuspendedUntil == -2 || bans.Any(b => b.IsPermanent) ? -2 : bans.Select(b => b.ExpiresAt).Append(account.SuspendedUntil).Max();
     }
 
     public static Task<Dictionary<string, AccountListItem>> GetAccountsList(PlayerAuthenticationInfo auth) =>
@@ -41,7 +54,7 @@ public static partial class AccountsApi
             DisplayName = a.DisplayName,
             Email = MaskEmail(a.Email),
             HasAvatar = a.HasAvatar,
-            SuspendedUntil = a.SuspendedUntil,
+            SuspendedUntil = SuspendedUntilOf(a),
             SystemPermissions = a.SystemPermissions,
             HasLoginRecords = a.LoginRecords.Count > 0,
             PreviousNames = NameHistory.Where(h => h.Uuid == a.Uuid).OrderBy(h => h.ChangedAt).Select(h => h.OldName).ToList(),
@@ -66,7 +79,10 @@ public static partial class AccountsApi
         return "";
     }
 
-    /// <summary>Saves an edited account. The stored email and password stay: the editor only ever holds masked ones.</summary>
+    /// <summary>
+    /// Saves an edited account. The stored email and password stay: the editor only ever holds masked ones. So do the
+    /// penalty records the server wrote since the editor loaded the account; the editor's own new ones are added.
+    /// </summary>
     public static Task<(PlayerAccount? saved, string error)> UpdateAccountDetailed(PlayerAuthenticationInfo auth, PlayerAccount account) =>
         Store.Run<(PlayerAccount?, string)>(auth, (null, "unauthorized"), caller =>
         {
@@ -81,10 +97,12 @@ public static partial class AccountsApi
                 NameHistory.Add(new UserNameHistoryEntry { Uuid = stored.Uuid, OldName = stored.DisplayName, ChangedAt = Store.Now, Source = "admin", ChangedBy = caller.Uuid });
                 account.LastDisplayName = stored.DisplayName;
                 account.DisplayNameChanged = Store.Now;
+                AdminAuditApi.Write(caller.DisplayName, "account_renamed", stored.Uuid, stored.DisplayName + " → " + name);
             }
             account = Store.Copy(account);
             account.Email = stored.Email;
             account.Password = stored.Password;
+            account.PenaltyRecords = stored.PenaltyRecords.Concat(account.PenaltyRecords.Where(r => !stored.PenaltyRecords.Any(s => s.Date == r.Date && s.Penalty == r.Penalty))).ToList();
             Accounts[index] = account;
             return (ForOthers(account), "");
         });

@@ -12,4 +12,8 @@ public static class AdminAuditApi
         Store.Run(auth, new List<AdminAuditRow>(), caller => Rows
             .Where(r => (string.IsNullOrEmpty(action) || r.Action == action) && (string.IsNullOrEmpty(subject) || r.SubjectValue == subject))
             .OrderByDescending(r => r.AtMs).Take(200).ToList());
+
+    /// <summary>Records an action on an account where it is done, with the account's name at that time.</summary>
+    internal static void Write(string actorName, string action, string uuid, string detail) =>
+        Rows.Add(new AdminAuditRow { AtMs = Store.Now, ActorName = actorName, Action = action, SubjectValue = uuid, SubjectName = AccountsApi.DisplayNameOf(uuid), Detail = detail });
 }

@@ -34,6 +34,7 @@ public static partial class AdminPrivacyApi
             LocalFiles.Avatars.RemoveAll(f => f.Key == uuid);
             status.anonymisedAtMs = Store.Now;
             status.DeletionPending = false;
+            AdminAuditApi.Write("system", "account_anonymised", uuid, "");
         }
         return status;
     }
@@ -48,6 +49,7 @@ public static partial class AdminPrivacyApi
             if (status == null || status.anonymisedAtMs > 0 || status.DeletionPending) return false;
             status.DeletionPending = true;
             status.deletionDueAtMs = Store.Now + DeletionDelayDays * UnixMs.Day;
+            AdminAuditApi.Write(caller.DisplayName, "account_deletion_requested", uuid, "Due " + DateTimeOffset.FromUnixTimeMilliseconds(status.deletionDueAtMs).UtcDateTime.ToString("yyyy-MM-dd HH:mm") + " UTC.");
             return true;
         });
 

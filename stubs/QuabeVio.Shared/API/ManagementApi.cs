@@ -335,6 +335,7 @@ public static partial class ManagementApi
             }
             account.LoginRecords = new List<PlayerAccountLoginRecord>();
             Accounts[index] = account;
+            AdminAuditApi.Write(caller.DisplayName, "login_records_cleared", uuid, alsoFromRelated ? "Its devices were taken off the linked accounts too." : "");
             return true;
         });
 
