@@ -78,7 +78,7 @@ public class CoreDataTests
         ArenaDatabase.Arenas.RemoveAll(a => a.Id == "arena-freeplay-o2");
         await ReplayDatabase.Reload();
 
-        Assert.Equal(new[] { "rep-0004", "rep-0002", "rep-0001" }, ReplayDatabase.Replays.Select(r => r.ReplayId));
+        Assert.Equal(new[] { "rep-0004", "rep-0006", "rep-0002", "rep-0001" }, ReplayDatabase.Replays.Select(r => r.ReplayId));
         Assert.Equal("AnaStorm vs Bjorn_Iron", ReplayDatabase.ReplayListTitles["rep-0001"]);
     }
 

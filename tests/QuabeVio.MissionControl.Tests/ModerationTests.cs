@@ -105,6 +105,21 @@ public class ModerationTests
     }
 
     [Fact]
+    public async Task StruckClanWarGameNoLongerCountsUntilFinalizedAgain()
+    {
+        await LoadReplays();
+        Assert.Equal("counts", ReplayDatabase.ClanWarState((await ReplayDatabase.EnsureFullDetail("rep-0006"))!.Value));
+
+        Assert.Equal("", await ReplayDatabase.InvalidateReplay("rep-0006"));
+        var struck = ReplayDatabase.Replays.First(r => r.ReplayId == "rep-0006");
+        Assert.Equal("struck", ReplayDatabase.ClanWarState(struck));
+        Assert.StartsWith("This replay is not linked", await ReplayDatabase.InvalidateReplay("rep-0006"));
+
+        Assert.Equal("", await ReplayDatabase.UpdateReplay(struck.AsValid()));
+        Assert.Equal("counts", ReplayDatabase.ClanWarState(ReplayDatabase.Replays.First(r => r.ReplayId == "rep-0006")));
+    }
+
+    [Fact]
     public async Task InvalidatedReplayIsMarkedInvalidAtOnce()
     {
         await LoadReplays();

@@ -10,11 +10,12 @@ namespace QuabeVio.Shared.API;
 
 public static partial class MatchesApi
 {
-    private static bool IsClanWar(ReplayInfo r) => r.GamemodeName == "Clan War";
+    internal static bool IsClanWar(ReplayInfo r) => r.GamemodeName == "Clan War";
 
     /// <summary>
     /// Quick matches and clan war matches of the last days, newest first. view "todo": the dodges nobody ruled on, as
-    /// cases; "incidents": every dodge and forfeit; "all": every match. mode "quickmatch" or "clan_war" keeps one kind.
+    /// cases, with every match of their dodgers in the 24 hours before each; "incidents": every dodge and forfeit; "all":
+    /// every match. mode "quickmatch" or "clan_war" keeps one kind.
     /// </summary>
     public static Task<MatchListView> GetRecent(PlayerAuthenticationInfo auth, string view, string mode, int days) =>
         Store.Run<MatchListView>(auth, null!, caller =>
@@ -43,6 +44,10 @@ public static partial class MatchesApi
             if (view == "todo" && shown.Count > 0)
             {
                 list.Dodges = shown.Take(MaxShown).Select(r => Case(r, now)).ToList();
+                var before = shown.Take(MaxShown).SelectMany(Before).DistinctBy(r => r.ReplayId).OrderByDescending(DateOf).ToList();
+                list.Matches = before.Take(MaxShown).Select(r => View(r, "", "")).ToList();
+                list.Total = before.Count;
+                list.EmptyText = "No other match in the 24 hours before.";
                 list.Headline = shown.Count + (shown.Count == 1 ? " dodge needs" : " dodges need") + " a ruling";
                 list.HeadlineHelp = "An accident takes the loss and the timeout strike back; a confirmed dodge keeps them.";
                 list.HeadlineTone = "danger";

@@ -198,6 +198,14 @@ public static partial class MatchesApi
             };
         });
 
+    /// <summary>Every match the dodger played in the 24 hours up to the dodge, newest first.</summary>
+    private static List<ReplayInfo> Before(ReplayInfo dodge)
+    {
+        var uuid = dodge.Players.FirstOrDefault(p => p.IsCompetitor())?.PlayerAccountUuid ?? "";
+        var at = DateOf(dodge);
+        return Replays.Where(r => Played(r, uuid) && DateOf(r) <= at && DateOf(r) >= at - UnixMs.Day).OrderByDescending(DateOf).ToList();
+    }
+
     /// <summary>A dodge record as its case, with every match of the dodger in the 24 hours before; any other game as itself.</summary>
     public static Task<MatchListView> GetForReplay(PlayerAuthenticationInfo auth, string replayId) =>
         Store.Run<MatchListView>(auth, null!, caller =>
@@ -208,8 +216,7 @@ public static partial class MatchesApi
                 return new MatchListView { Matches = new() { View(replay, "", "") }, Total = 1, EmptyText = "No match." };
             var dodger = replay.Players.FirstOrDefault(p => p.IsCompetitor());
             var uuid = dodger?.PlayerAccountUuid ?? "";
-            var at = DateOf(replay);
-            var before = Replays.Where(r => Played(r, uuid) && DateOf(r) <= at && DateOf(r) >= at - UnixMs.Day).OrderByDescending(DateOf).ToList();
+            var before = Before(replay);
             return new MatchListView
             {
                 Dodges = new() { Case(replay, Store.Now) },

@@ -40,7 +40,10 @@ public static partial class ReplaysApi
             return replay.ReplayId == null ? null : replay;
         });
 
-    /// <summary>Saves an edited replay and answers it as JSON, or answers why it was refused.</summary>
+    /// <summary>
+    /// Saves an edited replay and answers it as JSON, or answers why it was refused. Whether a clan war game counts is the
+    /// server's: FINALIZE on one that does not count counts it again, for the side marked as winners.
+    /// </summary>
     public static Task<string> UpdateReplayRaw(PlayerAuthenticationInfo auth, ReplayInfo replay) =>
         Store.Run(auth, "unauthorized", caller =>
         {
@@ -50,20 +53,35 @@ public static partial class ReplaysApi
             bool winnersChanged = !stored.Players.Select(p => p.IsWinner).SequenceEqual(replay.Players.Select(p => p.IsWinner));
             if (winnersChanged && stored.GamemodeName == "Tournament") return "tournament_replay";
             if (winnersChanged && stored.IsForfeit) return "forfeit_replay";
-            Replays[index] = Store.Copy(replay);
+            var saved = Store.Copy(replay);
+            saved.ClanWarGame = stored.ClanWarGame;
+            if (MatchesApi.IsClanWar(stored) && stored.ClanWarGame == "" && !stored.IsValid && saved.IsValid)
+            {
+                if (!saved.Players.Any(p => p.IsWinner)) return stored.IsUnrecorded ? "clans.errUnrecorded" : "clans.errBadResult";
+                saved.ClanWarGame = "cw-" + saved.ReplayId;
+            }
+            Replays[index] = saved;
             return JsonConvert.SerializeObject(Replays[index]);
         });
 
+    /// <summary>Deletes the replay and its file.</summary>
     public static Task<string> RemoveReplayRaw(PlayerAuthenticationInfo auth, string replayId) =>
-        Store.Run(auth, "unauthorized", caller => Replays.RemoveAll(r => r.ReplayId == replayId) > 0 ? "ok" : "not_found");
+        Store.Run(auth, "unauthorized", caller =>
+        {
+            LocalFiles.ReplayFiles.RemoveAll(f => f.Key == replayId);
+            return Replays.RemoveAll(r => r.ReplayId == replayId) > 0 ? "ok" : "not_found";
+        });
 
-    /// <summary>Marks the game invalid, so its result no longer counts.</summary>
+    /// <summary>Marks the game invalid, so its result no longer counts; a clan war game is struck from its war.</summary>
     public static Task<string> InvalidateReplayRaw(PlayerAuthenticationInfo auth, string replayId) =>
         Store.Run(auth, "unauthorized", caller =>
         {
             int index = Replays.FindIndex(r => r.ReplayId == replayId);
             if (index < 0) return "clans.errNotFound";
-            Replays[index] = Replays[index].AsInvalid();
+            var replay = Replays[index];
+            if (MatchesApi.IsClanWar(replay) && replay.ClanWarGame == "") return replay.IsUnrecorded ? "clans.errUnrecorded" : "clans.errNotFound";
+            replay.ClanWarGame = "";
+            Replays[index] = replay.AsInvalid();
             return "ok";
         });
 }
