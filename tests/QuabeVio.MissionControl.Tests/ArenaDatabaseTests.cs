@@ -46,6 +46,26 @@ public class ArenaDatabaseTests
     }
 
     [Fact]
+    public async Task SavingAChangedGameSetupRestartsTheArenaAndALiveChangeDoesNot()
+    {
+        await TestSession.SignIn();
+        await ArenaDatabase.Reload();
+        var auth = AuthManager.CurentUser.AuthInfo();
+
+        var live = ArenaDatabase.Arenas[0];
+        live.JoinMessage = "Welcome back.";
+        await ArenaDatabase.SaveLocalChanges(new List<ArenaInfo> { live, ArenaDatabase.Arenas[1], ArenaDatabase.Arenas[2] });
+        Assert.Contains("2 waiting", await ManagementApi.InspectQueue(auth, "arena-ranked-1v1"));
+
+        var repatched = ArenaDatabase.Arenas[0];
+        repatched.PatchId = "patch-o1-balance:2";
+        await ArenaDatabase.SaveLocalChanges(new List<ArenaInfo> { repatched, ArenaDatabase.Arenas[1], ArenaDatabase.Arenas[2] });
+        var queue = await ManagementApi.InspectQueue(auth, "arena-ranked-1v1");
+        Assert.Contains("0 waiting", queue);
+        Assert.Contains("Last restarted", queue);
+    }
+
+    [Fact]
     public async Task MergeKeepsTouchedArenasTakesTheServersOthersAndNamesThoseChangedOnBothSides()
     {
         await TestSession.SignIn();

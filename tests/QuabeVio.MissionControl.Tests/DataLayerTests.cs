@@ -21,7 +21,7 @@ public class DataLayerTests
         await ChangelogDatabase.Reload();
         Assert.Equal(new[] { "chg-0002", "chg-0003", "chg-0001" }, ChangelogDatabase.Entries.Select(e => e.Id));
 
-        var saved = await ChangelogDatabase.Save(new ChangelogEntry { Id = "", Date = 1797000000000, Title = "Clan wars", Notes = "" });
+        var saved = await ChangelogDatabase.Save(new ChangelogEntry { Id = "", Date = ChangelogDatabase.Entries[0].Date + 3600000, Title = "Clan wars", Notes = "" });
         Assert.NotEqual("", saved!.Value.Id);
         Assert.Equal(saved.Value.Id, ChangelogDatabase.Entries.Last().Id);
 

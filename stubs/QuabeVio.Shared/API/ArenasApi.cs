@@ -1,4 +1,5 @@
 // Stand-in for the backend's arena endpoints, answered from the in-process store.
+using Newtonsoft.Json.Linq;
 using QuabeVio.Shared.Data.Accounts;
 using QuabeVio.Shared.Data.Arenas;
 using QuabeVio.Shared.Data.Games;
@@ -17,13 +18,30 @@ public static partial class ArenasApi
     public static Task<Dictionary<string, ArenaCategory>> GetArenaCategories(PlayerAuthenticationInfo auth) =>
         Store.Run(auth, new Dictionary<string, ArenaCategory>(), caller => Categories.ToDictionary(c => c.Id));
 
-    /// <summary>Replaces every arena in list order; throws when refused.</summary>
+    // Players are in a game set up from these, so saving a change to one restarts the arena.
+    private static readonly string[] RestartFields = { "Class", "Game", "PatchId", "MandatoryPatchAddons", "OptionalPatchAddons", "Config" };
+
+    private static bool NeedsRestart(ArenaInfo before, ArenaInfo after)
+    {
+        static JToken Config(string? json)
+        {
+            try { return JToken.Parse(string.IsNullOrEmpty(json) ? "{}" : json); }
+            catch (Newtonsoft.Json.JsonReaderException) { return new JValue(json); }
+        }
+        JObject a = JObject.FromObject(before), b = JObject.FromObject(after);
+        (a["Config"], b["Config"]) = (Config(before.Config), Config(after.Config));
+        return RestartFields.Any(f => !JToken.DeepEquals(a[f], b[f]));
+    }
+
+    /// <summary>Replaces every arena in list order, restarting those whose game setup changed; throws when refused.</summary>
     public static async Task UpdateArenas(PlayerAuthenticationInfo auth, List<ArenaInfo> arenas)
     {
         var copy = Store.Copy(arenas);
         if (!await Store.Run(auth, false, caller =>
             {
                 if (caller.ArenaSettingsEditableScope().Count == 0) return false;
+                foreach (var arena in copy.Where(a => Arenas.Any(b => b.Id == a.Id && NeedsRestart(b, a))))
+                    ManagementApi.Restart(arena.Id, caller.Uuid);
                 Arenas.Clear();
                 Arenas.AddRange(copy);
                 return true;

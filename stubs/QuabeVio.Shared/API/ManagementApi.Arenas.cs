@@ -34,10 +34,15 @@ public static partial class ManagementApi
         Store.Run(auth, false, caller =>
         {
             if (!ArenasApi.MayEdit(caller, arenaId) || !ArenasApi.Exists(arenaId)) return false;
-            Queue.RemoveAll(q => q.ArenaId == arenaId);
-            Restarts.Add(new ArenaRestart { ArenaId = arenaId, By = caller.Uuid, AtMs = Store.Now });
+            Restart(arenaId, caller.Uuid);
             return true;
         });
+
+    internal static void Restart(string arenaId, string by)
+    {
+        Queue.RemoveAll(q => q.ArenaId == arenaId);
+        Restarts.Add(new ArenaRestart { ArenaId = arenaId, By = by, AtMs = Store.Now });
+    }
 
     /// <summary>The arena's queue as plain text, one waiting player a line; an explanation when refused.</summary>
     public static Task<string> InspectQueue(PlayerAuthenticationInfo auth, string arenaId) =>
