@@ -1,5 +1,6 @@
 // Stand-in for the backend's admin action board: the queues waiting on admins, counted from the store's reports, issues,
-// tournaments and game sessions, with each admin's saved game and arena filter.
+// tournaments, game sessions, donation link requests, email changes, workshop approvals and event prizes, with each
+// admin's saved game and arena filter.
 using QuabeVio.Shared.Data.Accounts;
 using QuabeVio.Shared.Data.Arenas;
 using QuabeVio.Shared.Data.Issues;
@@ -51,6 +52,14 @@ public static class AdminActionsApi
             p => p.EditServers, () => ManagementApi.LiveGames().Where(g => ManagementApi.IsStuck(g, Store.Now)).Select(g => new Open(g.StartedAtMs, g.ArenaId))),
         new("issues", "Issues", "Disconnects, dodges, timeouts and errors logged by the servers.", "ISSUES", false,
             p => p.EditIssues, () => Store.Table<IssueInfo>("issues").Select(i => new Open(long.TryParse(i.Date, out var ms) ? ms : 0, ""))),
+        new("donation_claims", "Donation links", "Players asking to have a donation put on their account.", "DONATIONS", false,
+            p => p.EditAccounts, () => DonationLinksApi.Claims.Where(c => c.Status == "pending").Select(c => new Open(c.CreatedAtMs, ""))),
+        new("email_changes", "Email changes", "Address changes waiting for a review.", "EMAIL CHANGES", false,
+            p => p.EditAccounts, () => EmailChangeApi.Requests.Where(r => r.State == "awaiting_review").Select(r => new Open(r.RequestedAtMs, ""))),
+        new("workshop_approvals", "Workshop approvals", "Workshop versions held for review before they go live.", "WORKSHOP APPROVALS", false,
+            p => p.WorkshopAdmin, () => WorkshopApprovalApi.Approvals.Where(a => a.Status == "pending").Select(a => new Open(a.SubmittedAtMs, ""))),
+        new("event_prizes", "Event prizes", "Prizes the winner has claimed, waiting to be paid.", "EVENT PRIZES", false,
+            p => p.EditAccounts, () => EventPrizesApi.Prizes.Where(p => p.Status == "claimed").Select(p => new Open(p.ClaimedAtMs, ""))),
     };
 
     private static bool InFilter(Open open, string game, string arenaId)

@@ -33,7 +33,7 @@ public static class EmailChangeApi
         ["decided"] = new[] { "approved", "denied", "disputed" },
     };
 
-    private static List<StoredRequest> Requests => Store.Table<StoredRequest>("email_changes");
+    internal static List<StoredRequest> Requests => Store.Table<StoredRequest>("email_changes");
     private static List<PlayerAccount> Accounts => Store.Table<PlayerAccount>("accounts");
 
     /// <summary>"ana@players.test" as "a***@players.test".</summary>

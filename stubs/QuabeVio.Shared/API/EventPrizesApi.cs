@@ -7,7 +7,7 @@ namespace QuabeVio.Shared.API;
 
 public static class EventPrizesApi
 {
-    private static List<EventPrize> Prizes => Store.Table<EventPrize>("event_prizes");
+    internal static List<EventPrize> Prizes => Store.Table<EventPrize>("event_prizes");
     private static List<PrizeChatMessage> Messages => Store.Table<PrizeChatMessage>("prize_chat");
 
     private const int MaxPlayers = 100;

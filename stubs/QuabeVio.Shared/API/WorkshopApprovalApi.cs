@@ -15,7 +15,7 @@ public static class WorkshopApprovalApi
         public string SubmittedByUuid { get; set; } = "";
     }
 
-    private static List<StoredApproval> Approvals => Store.Table<StoredApproval>("workshop_approvals");
+    internal static List<StoredApproval> Approvals => Store.Table<StoredApproval>("workshop_approvals");
     private static List<ObtenoWorkshopEntry> Workshop => Store.Table<ObtenoWorkshopEntry>("workshop");
 
     private static string LiveVersion(string guid) => Workshop.Where(e => e.Guid == guid).Select(e => e.Version).LastOrDefault() ?? "";
