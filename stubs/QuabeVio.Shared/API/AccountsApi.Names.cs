@@ -7,4 +7,7 @@ public static partial class AccountsApi
     internal static string DisplayNameOf(string uuid) => Accounts.FirstOrDefault(a => a.Uuid == uuid).DisplayName ?? "";
 
     internal static bool Exists(string uuid) => Accounts.Any(a => a.Uuid == uuid);
+
+    /// <summary>The uuid of the account with this display name, or "" when there is none.</summary>
+    internal static string UuidOf(string displayName) => Accounts.FirstOrDefault(a => a.DisplayName == displayName).Uuid ?? "";
 }

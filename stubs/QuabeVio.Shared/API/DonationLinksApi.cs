@@ -25,11 +25,11 @@ public static class DonationLinksApi
         public long SentAtMs { get; set; }
     }
 
-    private static List<StoredClaim> Claims => Store.Table<StoredClaim>("donation_claims");
+    internal static List<StoredClaim> Claims => Store.Table<StoredClaim>("donation_claims");
     private static List<ClaimMail> Mails => Store.Table<ClaimMail>("donation_claim_mails");
 
     /// <summary>The amount the player wrote ("12.50", "€12,50", "12 EUR"), in cents; -1 when it is not a number.</summary>
-    private static int Cents(string amount)
+    internal static int Cents(string amount)
     {
         var digits = new string(amount.Where(c => char.IsDigit(c) || c is '.' or ',').ToArray()).Replace(',', '.');
         return decimal.TryParse(digits, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var euros) ? (int)(euros * 100) : -1;
@@ -63,6 +63,7 @@ public static class DonationLinksApi
             donation.UserUuid = claim.Uuid;
             donation.MatchedAtMs = Store.Now;
             claim.Status = "linked";
+            DonationsAdminApi.Credit(claim.Uuid, donation.AmountCents);
             Notify(caller, claim.Uuid, "Your donation of " + DonationsAdminApi.Euros(donation.AmountCents) + " is now linked to your account. Thank you!");
             return "Linked " + DonationsAdminApi.Euros(donation.AmountCents) + " to " + AccountsApi.DisplayNameOf(claim.Uuid) + ". They were notified.";
         });

@@ -27,7 +27,7 @@ public static partial class DonationsAdminApi
     public static Task<List<Donation>> GetRecent(PlayerAuthenticationInfo auth) =>
         Store.Run(auth, new List<Donation>(), caller => Donations.OrderByDescending(d => d.CreatedAtMs).ToList());
 
-    /// <summary>Marks the donation refunded; the money itself is handled with the payment provider.</summary>
+    /// <summary>Marks the donation refunded and takes it off the donor's subscription; the money itself is handled with the payment provider.</summary>
     public static Task<string> Refund(PlayerAuthenticationInfo auth, string donationId) =>
         Store.Run(auth, "unauthorized", caller =>
         {
@@ -35,6 +35,7 @@ public static partial class DonationsAdminApi
             if (donation == null) return "not_found";
             if (donation.Refunded) return "already_refunded";
             donation.Refunded = true;
+            if (donation.UserUuid != "") Credit(donation.UserUuid, -donation.AmountCents);
             return "ok";
         });
 
@@ -58,6 +59,7 @@ public static partial class DonationsAdminApi
             if (!AccountsApi.Exists(uuid)) return "no_account";
             donation.UserUuid = uuid;
             donation.MatchedAtMs = Store.Now;
+            Credit(uuid, donation.AmountCents);
             return "ok";
         });
 
@@ -100,6 +102,7 @@ public static partial class DonationsAdminApi
             {
                 case "crypto_release" when deposit.Status == "held":
                     deposit.Status = "credited";
+                    Credit(AccountsApi.UuidOf(deposit.Owner), DonationLinksApi.Cents(deposit.Eur));
                     return "Released and credited to " + deposit.Owner + ".";
                 case "crypto_reject" when deposit.Status == Arg("complyingWith"):
                     deposit.Status = "rejected";
@@ -108,6 +111,7 @@ public static partial class DonationsAdminApi
                     if (!AccountsApi.Exists(Arg("uuid"))) return "No player has that uuid.";
                     deposit.Owner = AccountsApi.DisplayNameOf(Arg("uuid"));
                     deposit.Status = "credited";
+                    Credit(Arg("uuid"), DonationLinksApi.Cents(deposit.Eur));
                     return "Assigned to " + deposit.Owner + " and credited.";
                 case "crypto_release" or "crypto_reject" or "crypto_assign":
                     return "Nothing changed: the deposit is " + deposit.Status + " now.";

@@ -25,16 +25,35 @@ public static partial class DonationsAdminApi
         Store.Run(auth, false, caller =>
         {
             if (months <= 0 || months > MaxGrantMonths || amountCents < 0 || !AccountsApi.Exists(uuid)) return false;
-            int index = Subscriptions.FindIndex(s => s.Uuid == uuid);
-            var subscription = index < 0 ? new DonorSubscription { Uuid = uuid } : Subscriptions[index];
-            subscription.Tier2UntilMs = Math.Max(Store.Now, subscription.Tier2UntilMs) + months * 30 * UnixMs.Day;
-            subscription.Tier = 2;
-            subscription.CumulativeAmountCents += amountCents;
-            subscription.IsAnonymous = anonymous;
-            if (index < 0) Subscriptions.Add(subscription);
-            else Subscriptions[index] = subscription;
+            Extend(uuid, months, amountCents, anonymous);
             return true;
         });
+
+    /// <summary>A donation credited to the player (a negative amount takes a refunded one back): a month of tier 2 per €5.</summary>
+    internal static void Credit(string uuid, int amountCents)
+    {
+        if (AccountsApi.Exists(uuid)) Extend(uuid, amountCents / 500, amountCents);
+    }
+
+    /// <summary>
+    /// Moves the end of tier 2 by the months (added ones count from now once it has run out; taken ones shorten it while
+    /// it runs) and the running total by the amount; the tier follows: 2 while tier 2 runs, 1 for an earlier donor.
+    /// </summary>
+    private static void Extend(string uuid, int months, int amountCents, bool? anonymous = null)
+    {
+        int index = Subscriptions.FindIndex(s => s.Uuid == uuid);
+        var subscription = index < 0 ? new DonorSubscription { Uuid = uuid } : Subscriptions[index];
+        var now = Store.Now;
+        if (months > 0)
+            subscription.Tier2UntilMs = Math.Max(now, subscription.Tier2UntilMs) + months * 30 * UnixMs.Day;
+        else if (subscription.Tier2UntilMs > now)
+            subscription.Tier2UntilMs += months * 30 * UnixMs.Day;
+        subscription.CumulativeAmountCents = Math.Max(0, subscription.CumulativeAmountCents + amountCents);
+        subscription.Tier = subscription.Tier2UntilMs > now ? 2 : subscription.CumulativeAmountCents > 0 ? 1 : 0;
+        subscription.IsAnonymous = anonymous ?? subscription.IsAnonymous;
+        if (index < 0) Subscriptions.Add(subscription);
+        else Subscriptions[index] = subscription;
+    }
 
     /// <summary>Clears the colour, accent and background picks.</summary>
     public static Task<bool> ResetPicks(PlayerAuthenticationInfo auth, string uuid) =>
