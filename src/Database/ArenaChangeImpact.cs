@@ -26,13 +26,16 @@ namespace QuabeVio.MissionControl.Database
             JObject a = JObject.FromObject(before), b = JObject.FromObject(after);
             a["Config"] = Parse(before.Config);
             b["Config"] = Parse(after.Config);
-            return new ArenaChangeImpact(a.Properties().Select(p => p.Name).Where(name => !JToken.DeepEquals(a[name], b[name])).ToList());
+            return new ArenaChangeImpact(a.Properties().Select(p => p.Name).Where(name => !JToken.DeepEquals(Text(a[name]), Text(b[name]))).ToList());
         }
 
-        // Text that is not JSON is compared as text.
+        // A null text is the same as an empty one.
+        static JToken? Text(JToken? token) => token?.Type == JTokenType.Null ? "" : token;
+
+        // An empty config is the same as "{}". Text that is not JSON is compared as text.
         static JToken Parse(string? json)
         {
-            try { return JToken.Parse(json ?? ""); }
+            try { return JToken.Parse(string.IsNullOrEmpty(json) ? "{}" : json); }
             catch (Newtonsoft.Json.JsonReaderException) { return new JValue(json ?? ""); }
         }
 

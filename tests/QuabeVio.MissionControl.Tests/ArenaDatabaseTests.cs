@@ -77,4 +77,15 @@ public class ArenaDatabaseTests
         Assert.Equal("Changed on the website", merged[1].JoinMessage);
         Assert.Equal(new[] { "Ranked Duel" }, elsewhere);
     }
+
+    [Fact]
+    public void ChangeImpactCountsNullAsEmptyTextAndAnEmptyConfigAsEmptyJson()
+    {
+        var before = new ArenaInfo { Config = "" };
+        var after = before;
+        after.LadderRules = after.RuleBook = "";
+        after.Config = "{}";
+
+        Assert.False(ArenaChangeImpact.Compare(before, after).Changed);
+    }
 }
