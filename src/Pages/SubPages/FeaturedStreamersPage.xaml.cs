@@ -79,7 +79,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
                 // Falls back to the channel and then to "(unnamed)", so the title is never empty.
                 // For example, no name and channel "abc" with game "X" gives "abc [X]".
                 string title = string.IsNullOrEmpty(s.DisplayName)
-                    ? (s.TwitchChannel ?? "(unnamed)")
+                    ? (string.IsNullOrEmpty(s.TwitchChannel) ? "(unnamed)" : s.TwitchChannel)
                     : s.DisplayName;
 
                 string extra = string.IsNullOrEmpty(s.Game) ? "" : " [" + s.Game + "]";
