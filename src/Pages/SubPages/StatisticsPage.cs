@@ -40,9 +40,11 @@ namespace QuabeVio.MissionControl.Pages.SubPages
         private async void OnLoaded(object sender,
             RoutedEventArgs e)
         {
-            // Loading always starts on the live tab, whatever tab was selected before.
+            // Loading always starts on the live tab, whatever tab was selected before, and its
+            // header is selected with it.
             StopNowRefreshTimer();
             _activeTab = "NOW";
+            themeTabs.Selected = 0;
             await SwitchToTab(_activeTab);
         }
 

@@ -14,8 +14,8 @@ public abstract class TabsBase : UserControl
     /// <summary>The headers, in order; each Tag is the caller's.</summary>
     public List<TextBlock> Tabs { get; private set; } = new();
 
-    /// <summary>The selected header's index; starts at 0, -1 only after SetTabs with no headers.</summary>
-    public int Selected => _selected;
+    /// <summary>The selected header's index; starts at 0, -1 only after SetTabs with no headers. Setting it moves the highlight and raises no TabChanged.</summary>
+    public int Selected { get => _selected; set { _selected = value; Restyle(); } }
 
     /// <summary>Raised when a click picks another header, and after SetTabs.</summary>
     public event EventHandler? TabChanged;
