@@ -282,8 +282,8 @@ public class ModNewsPage : UserControl
 
         var modVersionRow = TwoColRow();
         _editMod = MakeComboBox(Array.Empty<(string Tag, string Label)>());
-        // Every change of mod, including the one made by RebuildModCombo, replaces the version
-        // list with that mod's versions and resets it to the general-announcement entry.
+        // Every change of mod replaces the version list with that mod's versions and resets it to
+        // the general-announcement entry. RebuildModCombo then selects a kept mod's version again.
         _editMod.SelectionChanged += (_, _) => RebuildVersionCombo(SelectedTag(_editMod));
         modVersionRow.Children.Add(LabelledField("Mod (one you own)", _editMod, 0));
         _editVersion = MakeComboBox([("", "(no version, general announcement)")]);
@@ -341,12 +341,15 @@ public class ModNewsPage : UserControl
     private void RebuildModCombo()
     {
         var keep = SelectedTag(_editMod);
+        var keepVersion = SelectedTag(_editVersion);
         _editMod.Items.Clear();
         foreach (var mod in _mods)
             _editMod.Items.Add(new ComboBoxItem { Tag = mod.Guid, Content = mod.Name });
         // Items.Clear() drops the selection, so the mod selected before is picked again. It only
         // defaults to the first mod when none was selected or that mod is gone.
         if (_editMod.Items.Count > 0) SelectComboItem(_editMod, keep);
+        // Picking the mod again reset its version, so the version selected before is picked again.
+        if (SelectedTag(_editMod) == keep) RebuildVersionCombo(keep, keepVersion);
     }
 
     private void RebuildVersionCombo(string modGuid, string? keep = null)
