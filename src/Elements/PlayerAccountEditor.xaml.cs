@@ -1,5 +1,6 @@
 using QuabeVio.MissionControl.Database;
 using QuabeVio.MissionControl.Logic;
+using QuabeVio.MissionControl.Pages;
 using QuabeVio.Shared.Data.Accounts;
 using QuabeVio.Shared.Data.Applications;
 using QuabeVio.Shared.Data.Arenas;
@@ -319,8 +320,14 @@ public partial class PlayerAccountEditor : UserControl
         {
             var account = FieldValue;
             if (await AccountDatabase.UpdateAccount(account))
+            {
+                // The PLAYERS row and this editor show the saved account, as AccountsPage.OnSave does, so a second
+                // Apply does not send the LastDisplayName and DisplayNameChanged of before a rename again.
+                MissionControlPage.PlayersPage?.accounts.UpdateVirtualizer(true, false, true);
+                FieldValue = AccountDatabase.ByUuid(account.Uuid);
                 AdminUi.Toast((string.IsNullOrEmpty(account.DisplayName) ? "Player" : account.DisplayName) + " saved.",
                     AdminUi.ToastKind.Success);
+            }
         }
         finally
         {
