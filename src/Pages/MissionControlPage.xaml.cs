@@ -98,8 +98,8 @@ public partial class MissionControlPage : UserControl
     }
 
     /// <summary>
-    /// A report changed status or archive state: the report lists filter again and the sidebar counts
-    /// the open reports again.
+    /// A report changed status or archive state: the report lists filter again, the sidebar counts
+    /// the open reports again and fetches the other queues' badges again.
     /// </summary>
     public static void QueueChanged()
     {
@@ -111,6 +111,7 @@ public partial class MissionControlPage : UserControl
         (_shell._pages.GetValueOrDefault("WORKSHOP REQUESTS") as WorkshopRequestsPage)?.reports.FilterUpdated();
         UpdateReportsBadge(ReportsDatabase.Reports.Count(r => ReportQueue.AdminToDo(r) && ReportQueue.IsPlayerReport(r)),
             ReportsDatabase.Reports.Count(r => ReportQueue.AdminToDo(r) && ReportQueue.IsReplayReport(r)));
+        RefreshActionBadgesAsync();
     }
 
     private static void SetBadge(string key, int count)
