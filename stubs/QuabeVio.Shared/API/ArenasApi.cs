@@ -21,8 +21,10 @@ public static partial class ArenasApi
     // Players are in a game set up from these, so saving a change to one restarts the arena.
     private static readonly string[] RestartFields = { "Class", "Game", "PatchId", "MandatoryPatchAddons", "OptionalPatchAddons", "Config" };
 
+    /// <summary>Whether one of those changed; null counts as "", and an empty config as {}.</summary>
     private static bool NeedsRestart(ArenaInfo before, ArenaInfo after)
     {
+        static JToken? Text(JToken? token) => token?.Type == JTokenType.Null ? "" : token;
         static JToken Config(string? json)
         {
             try { return JToken.Parse(string.IsNullOrEmpty(json) ? "{}" : json); }
@@ -30,7 +32,7 @@ public static partial class ArenasApi
         }
         JObject a = JObject.FromObject(before), b = JObject.FromObject(after);
         (a["Config"], b["Config"]) = (Config(before.Config), Config(after.Config));
-        return RestartFields.Any(f => !JToken.DeepEquals(a[f], b[f]));
+        return RestartFields.Any(f => !JToken.DeepEquals(Text(a[f]), Text(b[f])));
     }
 
     /// <summary>Replaces every arena in list order, restarting those whose game setup changed; throws when refused.</summary>
