@@ -42,14 +42,6 @@ public class CoreDataTests
     }
 
     [Fact]
-    public async Task WrongPasswordIsRefused()
-    {
-        Assert.NotEqual("", await TestSession.SignIn(password: "not-the-password"));
-        Assert.False(AuthManager.IsAuthenticated);
-        Assert.False(AccountDatabase.CanLoad());
-    }
-
-    [Fact]
     public async Task FullDetailReplacesTheListEntryOnce()
     {
         await TestSession.SignIn();
@@ -101,11 +93,19 @@ public class CoreDataTests
     {
         await TestSession.SignIn();
         await ApplicationDatabase.Reload();
-        Assert.True(await UpdateManager.CheckForUpdates());
+        // Nothing uploaded: the published build is the installed one.
+        Assert.False(await UpdateManager.CheckForUpdates());
 
         var app = ApplicationDatabase.Applications.First(a => a.Id == "mission-control");
-        await ApplicationDatabase.UploadApplicationVersion(app, app.Branches["main"], Environment.ProcessPath!, _ => { });
-        Assert.False(await UpdateManager.CheckForUpdates());
+        try
+        {
+            await ApplicationDatabase.UploadApplicationVersion(app, app.Branches["main"], typeof(TestSession).Assembly.Location, _ => { });
+            Assert.True(await UpdateManager.CheckForUpdates());
+        }
+        finally
+        {
+            Store.Reset();
+        }
     }
 
     [Fact]

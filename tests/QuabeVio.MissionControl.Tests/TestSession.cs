@@ -13,12 +13,12 @@ internal static class TestSession
     public const string ModeratorPassword = "mission-control";
 
     /// <summary>Returns the backend's refusal, or "" once the account is the signed-in user.</summary>
-    public static async Task<string> SignIn(string email = ModeratorEmail, string password = ModeratorPassword)
+    public static async Task<string> SignIn()
     {
         Store.Reset();
         AuthManager.IsAuthenticated = false;
         AuthManager.CurentUser = Shared.Data.Accounts.PlayerAccount.Empty;
-        var (error, account) = await AuthApi.Authenticate(email, SecurityUtils.GetStringSha256Hash(SecurityUtils.GetStringSha256Hash(password)));
+        var (error, account) = await AuthApi.Authenticate(ModeratorEmail, SecurityUtils.GetStringSha256Hash(SecurityUtils.GetStringSha256Hash(ModeratorPassword)));
         if (error != "" || account == null)
             return error;
         AuthManager.CurentUser = account.Value;

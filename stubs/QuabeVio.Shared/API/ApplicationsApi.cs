@@ -1,4 +1,5 @@
-// Stand-in for the backend's application endpoints, answered from the in-process store. Published builds are kept in memory.
+// Stand-in for the backend's application endpoints, answered from the in-process store. Published builds are kept as files
+// (LocalFiles.BuildPath), so a later run still answers and serves them.
 using QuabeVio.Shared.Data.Accounts;
 using QuabeVio.Shared.Data.Applications;
 using QuabeVio.Shared.Utils;
@@ -7,17 +8,7 @@ namespace QuabeVio.Shared.API;
 
 public static class ApplicationsApi
 {
-    /// <summary>A build uploaded for one branch of one app.</summary>
-    internal class PublishedBuild
-    {
-        public string AppId { get; set; } = "";
-        public string Branch { get; set; } = "";
-        public string Md5Hash { get; set; } = "";
-        public byte[] Content { get; set; } = Array.Empty<byte>();
-    }
-
     private static List<ApplicationInfo> Applications => Store.Table<ApplicationInfo>("applications");
-    internal static List<PublishedBuild> Builds => Store.Table<PublishedBuild>("builds");
 
     public static Task<Dictionary<string, ApplicationInfo>> GetApplications(PlayerAuthenticationInfo auth) =>
         Store.Run(auth, new Dictionary<string, ApplicationInfo>(), caller => Applications.ToDictionary(a => a.Id));
@@ -40,19 +31,25 @@ public static class ApplicationsApi
     public static async Task UploadBuild(PlayerAuthenticationInfo auth, ApplicationInfo application, ApplicationBranch branch, string localPath, Action<int> onProgress)
     {
         onProgress?.Invoke(0);
-        var content = await File.ReadAllBytesAsync(localPath);
-        var md5 = FileUtils.GetFileMd5Hash(localPath);
         if (!await Store.Run(auth, false, caller =>
             {
-                Builds.RemoveAll(b => b.AppId == application.Id && b.Branch == branch.Name);
-                Builds.Add(new PublishedBuild { AppId = application.Id, Branch = branch.Name, Md5Hash = md5, Content = content });
+                var path = LocalFiles.BuildPath(application.Id + "-" + branch.Name);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.Copy(localPath, path, true);
                 return true;
             }))
             throw new UnauthorizedAccessException("unauthorized");
         onProgress?.Invoke(100);
     }
 
-    /// <summary>The MD5 of the build last uploaded for this app and branch, or "" when there is none.</summary>
+    /// <summary>The MD5 of the build published for this app and branch.</summary>
     public static Task<string> GetAppVersionHash(string appId, string branch) =>
-        Store.Use(() => Builds.FirstOrDefault(b => b.AppId == appId && b.Branch == branch)?.Md5Hash ?? "");
+        Store.Use(() => PublishedPath(appId + "-" + branch) is var path && File.Exists(path) ? FileUtils.GetFileMd5Hash(path) : "");
+
+    /// <summary>
+    /// The build published under appId-branch: the one last uploaded, else the one this machine runs, which was installed
+    /// from it (the path the updater hashes as the installed build).
+    /// </summary>
+    internal static string PublishedPath(string name) =>
+        File.Exists(LocalFiles.BuildPath(name)) ? LocalFiles.BuildPath(name) : SelfUpdateFiles.CanonicalPathFor(Environment.ProcessPath ?? "");
 }

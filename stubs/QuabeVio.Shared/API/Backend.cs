@@ -67,7 +67,7 @@ internal static class Backend
         }
         if (!path.StartsWith(builds))
             return null;
-        var name = path.Substring(builds.Length);
-        return Store.Use(() => ApplicationsApi.Builds.FirstOrDefault(b => b.AppId + "-" + b.Branch == name)?.Content).Result;
+        var published = ApplicationsApi.PublishedPath(path.Substring(builds.Length));
+        return Store.Use(() => File.Exists(published) ? File.ReadAllBytes(published) : null).Result;
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the backend's file hosting (avatars, report screenshots, replay files): the store keeps the bytes, and
 // pages that show a file by URL get a file:/// URI of a copy in the temp folder, so nothing is fetched from a host.
+// Published application builds are kept in that folder only, so they outlive the run that uploaded them.
 namespace QuabeVio.Shared.API;
 
 /// <summary>A stored file: an avatar by account uuid, a screenshot by bucket path, a replay by replay id.</summary>
@@ -16,6 +17,18 @@ internal static class LocalFiles
     internal static List<StoredFile> ReplayFiles => Store.Table<StoredFile>("replay_files");
 
     private static readonly string Root = Path.Combine(Path.GetTempPath(), "QuabeVio.MissionControl");
+
+    private static string BuildsFolder => Path.Combine(Root, "application-builds");
+
+    /// <summary>Where the build published under appId-branch is kept.</summary>
+    internal static string BuildPath(string name) => Path.Combine(BuildsFolder, name);
+
+    /// <summary>Forgets every uploaded build, for a store that starts over from the seed.</summary>
+    internal static void ClearBuilds()
+    {
+        if (Directory.Exists(BuildsFolder))
+            Directory.Delete(BuildsFolder, true);
+    }
 
     /// <summary>Writes the bytes to folder/name when they differ from what is there, and answers its file URI.</summary>
     private static string UriFor(string folder, string name, byte[] content)

@@ -27,12 +27,13 @@ internal static class Store
         return seed;
     }
 
-    /// <summary>Starts over from the seed file.</summary>
+    /// <summary>Starts over from the seed file, with no build uploaded.</summary>
     internal static void Reset()
     {
         lock (Gate)
         {
             Tables.Clear();
+            LocalFiles.ClearBuilds();
             Seed = LoadSeed();
         }
     }
