@@ -165,6 +165,9 @@ public static class AccountDatabase
         if (_hydrated.Contains(uuid)) return Accounts[idx];
 
         var detailed = await AccountsApi.GetAccountByUuid(AuthManager.CurentUser.AuthInfo(), uuid);
+        // Looked up again after the await because a Reload may have moved or removed the account.
+        idx = IndexOfUuid(uuid);
+        if (idx < 0) return detailed ?? default;
         if (detailed != null)
         {
             // Only a non-null response is cached; on null the stub is returned and a later call
@@ -173,7 +176,7 @@ public static class AccountDatabase
             _hydrated.Add(uuid);
             return detailed.Value;
         }
-        // idx was taken before the await; a Reload meanwhile can make it point at another account.
+        // idx was taken again after the await, so it points at this account.
         return Accounts[idx];
     }
 
