@@ -36,11 +36,14 @@ public static class StatisticsDatabase
     {
         // An index out of range returns without fetching or throwing.
         if (idx < 0 || idx >= DataSet.Count) return;
-        var category = DataSet[idx].Category;
+        var set = DataSet;
+        var category = set[idx].Category;
         // Tracked by category name rather than index, so a category loads once per Reload.
         if (_hydrated.Contains(category)) return;
 
         var points = await StatisticsApi.GetStatisticsSeries(AuthManager.CurentUser.AuthInfo(), category);
+        // A Reload or Clear during the fetch makes this result stale.
+        if (!ReferenceEquals(set, DataSet) || idx >= set.Count || set[idx].Category != category) return;
         // The tuple is replaced whole because list elements are value tuples and cannot be changed
         // in place.
         DataSet[idx] = (category, points);
