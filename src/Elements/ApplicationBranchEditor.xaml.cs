@@ -85,20 +85,31 @@ namespace QuabeVio.MissionControl.Elements
             async void upload()
             {
                 IsUpdating = true;
-                await ApplicationDatabase.UploadApplicationVersion(Application, FieldValue, sourcePath, processProgress);
-                uploadProgress.ProgressText = "GENERATING HASH...";
-                var previousMd5Hash = md5hash.FieldValue;
-                // The hash is computed from the local source file, not from the uploaded copy. It
-                // runs on a worker thread so a large file does not block the UI.
-                md5hash.FieldValue = await Task.Run(() => FileUtils.GetFileMd5Hash(sourcePath));
-                // The build number is raised only when a previous hash existed and the new one
-                // differs. The first upload, or re-uploading the same file, keeps the version.
-                if(previousMd5Hash != "" && previousMd5Hash != md5hash.FieldValue)
+                try
                 {
-                    var previousVersion = new Version(version.FieldValue);
-                    version.FieldValue = $"{previousVersion.Major}.{previousVersion.Minor}.{previousVersion.Build + 1}.{previousVersion.Revision}";
+                    await ApplicationDatabase.UploadApplicationVersion(Application, FieldValue, sourcePath, processProgress);
+                    uploadProgress.ProgressText = "GENERATING HASH...";
+                    var previousMd5Hash = md5hash.FieldValue;
+                    // The hash is computed from the local source file, not from the uploaded copy. It
+                    // runs on a worker thread so a large file does not block the UI.
+                    md5hash.FieldValue = await Task.Run(() => FileUtils.GetFileMd5Hash(sourcePath));
+                    // The build number is raised only when a previous hash existed and the new one
+                    // differs. The first upload, or re-uploading the same file, keeps the version.
+                    if(previousMd5Hash != "" && previousMd5Hash != md5hash.FieldValue)
+                    {
+                        var previousVersion = new Version(version.FieldValue);
+                        version.FieldValue = $"{previousVersion.Major}.{previousVersion.Minor}.{previousVersion.Build + 1}"
+                            + (previousVersion.Revision >= 0 ? $".{previousVersion.Revision}" : "");
+                    }
                 }
-                IsUpdating = false;
+                catch(Exception ex)
+                {
+                    MessageBox.Show(ex.Message, "UPLOAD FAILED");
+                }
+                finally
+                {
+                    IsUpdating = false;
+                }
             }
         }
 
