@@ -507,6 +507,8 @@ namespace QuabeVio.MissionControl.Elements
             }
 
             RefreshSuspendActionState(FieldValue);
+            // Redraws the panel with the legacy records and the live sanctions together.
+            await AppendModerationSanctionsAsync(FieldValue.Uuid);
             loading.Dismiss();
         }
 
