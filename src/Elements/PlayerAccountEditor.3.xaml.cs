@@ -305,23 +305,33 @@ public partial class PlayerAccountEditor
         {
             var loading = new LoadingPopup();
             PopupVisualizer.ShowPopup(loading);
-            await AccountsApi.UploadAccountAvatar(FieldValue.AuthInfo(), ofd.FileName, (i) => { });
-            
-            // force refresh the avatar
-            var bitmapImage = new BitmapImage();
-            bitmapImage.BeginInit();
-            bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
-            // IgnoreImageCache plus OnLoad force a fresh download, since the avatar URL is
-            // unchanged after upload.
-            bitmapImage.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-            bitmapImage.UriSource = new Uri(AvatarUrl.For(uuid.FieldValue, true));
-            bitmapImage.EndInit();
-            
-            avatar.Source = bitmapImage;
-            HasAvatar = true;
-            // Saved after HasAvatar is set so the account record notes the upload.
-            await AccountDatabase.UpdateAccount(FieldValue);
-            loading.Dismiss();
+            try
+            {
+                await AccountsApi.UploadAccountAvatar(FieldValue.AuthInfo(), ofd.FileName, (i) => { });
+
+                // force refresh the avatar
+                var bitmapImage = new BitmapImage();
+                bitmapImage.BeginInit();
+                bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+                // IgnoreImageCache plus OnLoad force a fresh download, since the avatar URL is
+                // unchanged after upload.
+                bitmapImage.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
+                bitmapImage.UriSource = new Uri(AvatarUrl.For(uuid.FieldValue, true));
+                bitmapImage.EndInit();
+
+                avatar.Source = bitmapImage;
+                HasAvatar = true;
+                // Saved after HasAvatar is set so the account record notes the upload.
+                await AccountDatabase.UpdateAccount(FieldValue);
+            }
+            catch (Exception ex)
+            {
+                AdminUi.Error("The avatar could not be uploaded.", ex);
+            }
+            finally
+            {
+                loading.Dismiss();
+            }
         }
     }
 
