@@ -311,6 +311,10 @@ namespace QuabeVio.MissionControl.Elements
                 // and leaves the button re-enabled by the finally block.
                 _loadedNoteForUuid = targetUuid;
             }
+            catch
+            {
+                PopupVisualizer.ShowPopup(new MessagePopup("SAVE FAILED", "The admin note could not be saved."));
+            }
             finally
             {
                 AdminUi.SetEnabled(saveAdminNote, true);
@@ -363,7 +367,13 @@ namespace QuabeVio.MissionControl.Elements
                     // other number of hours becomes an absolute epoch-ms deadline from the admin's
                     // local clock, e.g. 24 entered at 12:00 gives the epoch-ms of 12:00 the next
                     // day.
-                    long bannedUntil = long.Parse(submitted[1]) == -2 ? -2 : new DateTimeOffset(DateTime.Now.AddHours(long.Parse(submitted[1]))).ToUnixTimeMilliseconds();
+                    if (!long.TryParse(submitted[1], out long hours))
+                    {
+                        loading.Dismiss();
+                        PopupVisualizer.ShowPopup(new MessagePopup("INVALID DURATION", "Enter a whole number of hours, or -2 for forever."));
+                        return;
+                    }
+                    long bannedUntil = hours == -2 ? -2 : new DateTimeOffset(DateTime.Now.AddHours(hours)).ToUnixTimeMilliseconds();
                     _ = Task.Run(async () =>
                     {
                         await ManagementApi.BanIp(AuthManager.CurentUser.AuthInfo(), ip, bannedUntil, submitted[0]);
@@ -415,7 +425,13 @@ namespace QuabeVio.MissionControl.Elements
 
                     // Same duration rule as the IP ban: -2 stays as the forever marker, otherwise
                     // hours from now become an absolute epoch-ms deadline.
-                    long bannedUntil = long.Parse(submitted[1]) == -2 ? -2 : new DateTimeOffset(DateTime.Now.AddHours(long.Parse(submitted[1]))).ToUnixTimeMilliseconds();
+                    if (!long.TryParse(submitted[1], out long hours))
+                    {
+                        loading.Dismiss();
+                        PopupVisualizer.ShowPopup(new MessagePopup("INVALID DURATION", "Enter a whole number of hours, or -2 for forever."));
+                        return;
+                    }
+                    long bannedUntil = hours == -2 ? -2 : new DateTimeOffset(DateTime.Now.AddHours(hours)).ToUnixTimeMilliseconds();
                     _ = Task.Run(async () =>
                     {
                         await ManagementApi.BanDevice(AuthManager.CurentUser.AuthInfo(), deviceId, bannedUntil, submitted[0]);
