@@ -245,7 +245,19 @@ namespace QuabeVio.MissionControl.Elements
                 // back through the Dispatcher.
                 Task.Run(async () =>
                 {
-                    await AdminMessagesApi.SendOrUpdate(AuthManager.CurentUser.AuthInfo(), followUp);
+                    try
+                    {
+                        await AdminMessagesApi.SendOrUpdate(AuthManager.CurentUser.AuthInfo(), followUp);
+                    }
+                    catch (Exception ex)
+                    {
+                        Dispatcher.Invoke(() =>
+                        {
+                            loading.Dismiss();
+                            System.Windows.MessageBox.Show("Follow-up send failed: " + ex.Message);
+                        });
+                        return;
+                    }
                     Dispatcher.Invoke(() =>
                     {
                         loading.Dismiss();
