@@ -52,7 +52,7 @@ namespace QuabeVio.MissionControl.Elements
             // shown; when off, one row per arena follows it.
             allArenaSettingsPermissionEditor.DataChanged += (sender, args) =>
             {
-                var allArenaSettings = arenaSettingsPermissions.Children.Count == 0;
+                var allArenaSettings = arenaSettingsPermissions.Children.Count <= 1;
                 var settingsValue = allArenaSettings ? settingsScope : new List<string>();
                 // The list is cleared and the "All" editor re-added, so it always stays first and
                 // the per-arena rows are replaced rather than appended.
@@ -78,7 +78,7 @@ namespace QuabeVio.MissionControl.Elements
             // stored app-edit ids.
             allAppEditPermissionEditor.DataChanged += (sender, args) =>
             {
-                var allAppPerms = appEditPermissions.Children.Count == 0;
+                var allAppPerms = appEditPermissions.Children.Count <= 1;
                 var appValue = allAppPerms ? value.AppEditPermissions : new List<string>();
                 appEditPermissions.Children.Clear();
                 appEditPermissions.Children.Add(allAppEditPermissionEditor);
