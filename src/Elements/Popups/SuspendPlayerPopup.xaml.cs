@@ -248,7 +248,7 @@ namespace QuabeVio.MissionControl.Elements.Popups
             reasonInput.IsReadOnly = false;
             reasonInput.Background = new SolidColorBrush(Color.FromArgb(255, 42, 42, 42));
 
-            bool cheatingMode = preset.ReplaysCheckboxRelevant;
+            bool cheatingMode = preset.ReplaysCheckboxRelevant && !_editMode;
             invalidateReplaysToggle.IsEnabled = cheatingMode;
             invalidateReplaysToggle.Opacity = cheatingMode ? 1.0 : 0.4;
             // The selection is cleared when leaving "cheating", so it cannot carry over to another
@@ -256,7 +256,7 @@ namespace QuabeVio.MissionControl.Elements.Popups
             if (!cheatingMode) invalidateReplaysToggle.Selected = false;
             invalidateReplaysHint.Text = cheatingMode
                 ? "Soft-invalidates every replay this player participated in"
-                : "Cheating preset only";
+                : _editMode ? "n/a when editing" : "Cheating preset only";
         }
 
         private static int CountPriorSuspensions
@@ -414,15 +414,22 @@ namespace QuabeVio.MissionControl.Elements.Popups
                     }
 
                     // Replays are invalidated only after the ban was confirmed, so a failed issue
-                    // never invalidates them. If this call throws, the catch below reports a save
-                    // failure even though the ban already exists.
+                    // never invalidates them. If this call throws, the ban still counts as issued
+                    // and no replays are reported as invalidated.
                     if (invalidateReplays)
                     {
                         // Soft-invalidate every replay the player touched. The suspension is already
                         // issued at this point.
-                        int invalidated = await ReplaysApi.InvalidateReplaysByPlayer(
-                            AuthManager.CurentUser.AuthInfo(), _target.Uuid);
-                        invalidatedCount = invalidated;
+                        try
+                        {
+                            int invalidated = await ReplaysApi.InvalidateReplaysByPlayer(
+                                AuthManager.CurentUser.AuthInfo(), _target.Uuid);
+                            invalidatedCount = invalidated;
+                        }
+                        catch (Exception)
+                        {
+                            // The ban stands; the result reports zero invalidated replays.
+                        }
                     }
                 }
             }
