@@ -947,7 +947,7 @@ namespace QuabeVio.MissionControl.Elements
         // comes back as a message for the admin.
         static async System.Threading.Tasks.Task<string> RunCloseReportSequence(
             System.Func<System.Threading.Tasks.Task<string>> replayStep,
-            System.Func<System.Threading.Tasks.Task> reportStep,
+            System.Func<System.Threading.Tasks.Task<bool>> reportStep,
             string replayStepName)
         {
             try
@@ -966,7 +966,10 @@ namespace QuabeVio.MissionControl.Elements
             }
             try
             {
-                await reportStep();
+                if (!await reportStep())
+                {
+                    return "The replay step succeeded, but couldn't close the report.\n\nReopen the report and close it manually.";
+                }
             }
             catch (Exception ex)
             {
@@ -1063,7 +1066,7 @@ namespace QuabeVio.MissionControl.Elements
         // account is somehow gone this is 0 (a plain player).
         static QuabeVio.Shared.Data.Accounts.AdminRank AppellantRank(ReportInfo report)
         {
-            var account = QuabeVio.MissionControl.Database.AccountDatabase.ByUuid(report.ReferencedObjectId ?? "");
+            var account = QuabeVio.MissionControl.Database.AccountDatabase.ByUuid(report.CreatorAccountUuid ?? "");
             // A missing account is treated as the Standard rank. The outrank check then behaves as
             // it would for a plain player.
             return !string.IsNullOrEmpty(account.Uuid) ? account.GetAdminRank() : QuabeVio.Shared.Data.Accounts.AdminRank.Standard;
@@ -1249,9 +1252,9 @@ namespace QuabeVio.MissionControl.Elements
                     var loading = new LoadingPopup();
                     PopupVisualizer.ShowPopup(loading);
 
-                    // The write inside Task.Run replaces this variable. The Dispatcher callback
-                    // reads the updated copy through the closure.
-                    var savedReport = _fieldValue; // gets re-assigned inside; keep a snapshot for after-async use.
+                    // This is the report the popup was opened for. The writes below go to this
+                    // copy, and the Dispatcher callbacks read it through the closure.
+                    var savedReport = _fieldValue;
                     Task.Run(async () =>
                     {
                         var title = DeriveTrelloCardTitle(body, trelloContext, reply);
@@ -1273,18 +1276,20 @@ namespace QuabeVio.MissionControl.Elements
                             actionBody += "\n(Trello create failed, check server config / logs.)";
                         }
 
-                        _fieldValue.Actions.Add(new ReportInfoActionRecord(
-                            new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds(),
-                            AuthManager.CurentUser.Uuid,
-                            actionBody));
-                        _fieldValue.Status = "handled";
-                        _fieldValue.Resolved = true;
-                        savedReport = _fieldValue;
+                        Dispatcher.Invoke(() =>
+                        {
+                            savedReport.Actions.Add(new ReportInfoActionRecord(
+                                new DateTimeOffset(DateTime.Now).ToUnixTimeMilliseconds(),
+                                AuthManager.CurentUser.Uuid,
+                                actionBody));
+                            savedReport.Status = "handled";
+                            savedReport.Resolved = true;
+                        });
                         await QuabeVio.MissionControl.Database.ReportsDatabase.UpdateReport(savedReport);
 
                         Dispatcher.Invoke(() =>
                         {
-                            FieldValue = savedReport;
+                            if (_fieldValue.Id == savedReport.Id) FieldValue = savedReport;
                             MissionControlPage.QueueChanged();
                             loading.Dismiss();
                             if (string.IsNullOrEmpty(shortUrl))
