@@ -84,7 +84,7 @@ namespace QuabeVio.MissionControl.Logic
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(SavedCredentialsPath)!);
-                File.WriteAllText(SavedCredentialsPath, JsonConvert.SerializeObject(new[] { email, password }));
+                File.WriteAllText(SavedCredentialsPath, JsonConvert.SerializeObject(new[] { email, "H******" + HashedPassword_FromLaunch }));
             }
             catch (System.Exception ex)
             {
