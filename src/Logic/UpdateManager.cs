@@ -82,7 +82,7 @@ namespace QuabeVio.MissionControl.Logic
             try
             {
                 Directory.CreateDirectory(StagingDirectory);
-                await HttpMarshal.GetFile("https://arena-files.arena-host.example/application-builds/mission-control-main", StagedExePath,
+                await HttpMarshal.GetFile($"https://arena-files.arena-host.example/application-builds/mission-control-{branch}", StagedExePath,
                     new Dictionary<string, string>(), downloadProgress => progressChanged?.Invoke(downloadProgress));
 
                 // Only a build matching the published hash is put in place and started.
