@@ -19,7 +19,8 @@ public partial class AppsPage
         applications.SelectedEntryChanging = () =>
         {
             // Stores the editor's edits back into the list before the selection moves away.
-            ApplicationDatabase.Applications[applications.SelectedEntryIndex] = applicationInfoEditor.FieldValue;
+            if (applications.SelectedEntryIndex != -1)
+                ApplicationDatabase.Applications[applications.SelectedEntryIndex] = applicationInfoEditor.FieldValue;
         };
         applications.SelectedEntryChanged = () =>
         {
