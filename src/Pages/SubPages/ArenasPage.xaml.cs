@@ -390,6 +390,8 @@ namespace QuabeVio.MissionControl.Pages.SubPages
                 QuickmatchArenaConfig config;
                 try { config = JsonConvert.DeserializeObject<QuickmatchArenaConfig>(arena.Config ?? ""); }
                 catch (Exception configError) { errors.Add(label + ": config is malformed (" + configError.Message + ")"); continue; }
+                // An empty config reads as no config, which, like "{}", has nothing to check.
+                if (config == null) continue;
 
                 // Clan wars needs at least one team size, plus whatever each size gets wrong on its own.
                 if (config.ClanWars != null && config.ClanWars.Enabled)
