@@ -36,13 +36,16 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             // edits are kept locally.
             reports.SelectedEntryChanging = () =>
             {
+                if (reports.SelectedEntryIndex < 0)
+                    return;
+
                 ReportsDatabase.Reports[reports.SelectedEntryIndex] = reportInfoEditor.FieldValue;
             };
 
             reports.SelectedEntryChanged = () =>
             {
-                // An index past the list end hides the editor instead of reading out of range.
-                if (reports.SelectedEntryIndex >= ReportsDatabase.Reports.Count)
+                // An index below zero or past the list end hides the editor instead of reading out of range.
+                if (reports.SelectedEntryIndex < 0 || reports.SelectedEntryIndex >= ReportsDatabase.Reports.Count)
                 {
                     info.Visibility = Visibility.Hidden;
                     return;
