@@ -44,7 +44,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             {
                 // Covers a selection of -1 as well as an index past the end after a delete or
                 // clear.
-                if (issues.SelectedEntryIndex >= IssueDatabase.Issues.Count)
+                if (issues.SelectedEntryIndex < 0 || issues.SelectedEntryIndex >= IssueDatabase.Issues.Count)
                 {
                     info.Visibility = Visibility.Hidden;
                     return;
