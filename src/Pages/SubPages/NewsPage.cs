@@ -1039,7 +1039,10 @@ public class NewsPage : UserControl
         // find that tag and falls back to the first entry, which would turn a patch-notes post
         // into another type on save.
         ShowPatchNotesType(post.Type == "patch_notes");
-        SelectComboItem(_editType, post.Type ?? "news");
+        var postType = post.Type ?? "news";
+        if (!_editType.Items.OfType<ComboBoxItem>().Any(i => (string?)i.Tag == postType))
+            _editType.Items.Add(new ComboBoxItem { Content = postType, Tag = postType });
+        SelectComboItem(_editType, postType);
         // Unlike FormatDate, this has no guard, so a post date outside the valid range throws out
         // of the Edit click.
         _editDate.Text = DateTimeOffset.FromUnixTimeMilliseconds(post.Date).UtcDateTime.ToString("yyyy-MM-dd");
@@ -1267,8 +1270,8 @@ public class NewsPage : UserControl
     {
         foreach (var obj in cb.Items)
             if (obj is ComboBoxItem item && (string?)item.Tag == tag) { cb.SelectedItem = item; return; }
-        // An unknown or filtered-out tag selects the first offered type, so editing a post whose
-        // type this user cannot pick quietly changes its type when saved.
+        // An unknown or filtered-out tag selects the first offered type; LoadIntoEditor adds a
+        // post's own type beforehand so editing keeps it.
         cb.SelectedIndex = 0;
     }
 
