@@ -64,6 +64,10 @@ namespace QuabeVio.MissionControl.Pages.SubPages
                 // The archive filter shows either archived or unarchived reports, never both, so
                 // it is set to match this report.
                 showArchived.IsChecked = ReportsDatabase.Reports[idx].IsArchived;
+                onlyWinnerClaims.IsChecked = false;
+                onlyAutoReports.IsChecked = false;
+                onlyManualReports.IsChecked = false;
+                onlyPendingReplay.IsChecked = false;
                 reports.FilterUpdated();
             }
             reports.SelectedEntryIndex = idx;
@@ -84,6 +88,8 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             // moves, so edits survive a switch.
             reports.SelectedEntryChanging = () =>
             {
+                if (reports.SelectedEntryIndex < 0)
+                    return;
                 ReportsDatabase.Reports[reports.SelectedEntryIndex] = reportInfoEditor.FieldValue;
             };
 
@@ -91,7 +97,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             {
                 // Index -1, set while reloading, or an index past the end of a shrunk list hides
                 // the editor instead of indexing out of range.
-                if (reports.SelectedEntryIndex >= ReportsDatabase.Reports.Count)
+                if (reports.SelectedEntryIndex < 0 || reports.SelectedEntryIndex >= ReportsDatabase.Reports.Count)
                 {
                     info.Visibility = Visibility.Hidden;
                     return;
