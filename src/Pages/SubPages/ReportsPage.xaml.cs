@@ -56,15 +56,20 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             // entry, so the editor's edits are written back to the report they came from.
             reports.SelectedEntryChanging = () =>
             {
+                if (reports.SelectedEntryIndex < 0)
+                {
+                    return;
+                }
+
                 // save the edited one back before moving off it
                 ReportsDatabase.Reports[reports.SelectedEntryIndex] = reportInfoEditor.FieldValue;
             };
 
             reports.SelectedEntryChanged = () =>
             {
-                // An index past the end of the list has no report to edit, so the editor panel is
+                // An index outside the list has no report to edit, so the editor panel is
                 // hidden instead of being loaded.
-                if (reports.SelectedEntryIndex >= ReportsDatabase.Reports.Count)
+                if (reports.SelectedEntryIndex < 0 || reports.SelectedEntryIndex >= ReportsDatabase.Reports.Count)
                 {
                     info.Visibility = System.Windows.Visibility.Hidden;
                     return;
