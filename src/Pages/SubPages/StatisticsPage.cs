@@ -81,7 +81,8 @@ namespace QuabeVio.MissionControl.Pages.SubPages
                     await BuildNowTab();
                     // The timer is started only after the first build finishes, so the first tick
                     // never overlaps the initial load.
-                    StartNowRefreshTimer();
+                    if (_activeTab == tab && _nowRefreshTimer == null)
+                        StartNowRefreshTimer();
                     break;
 
                 case "POPULATION":
@@ -207,6 +208,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             }
             catch (Exception ex) { Console.WriteLine($"[stats-population] fetch failed: {ex.Message}"); }
             ShowLoading(false);
+            if (_activeTab != "POPULATION") return;
 
             if (snap == null)
             {
@@ -229,6 +231,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             }
             catch (Exception ex) { Console.WriteLine($"[stats-engagement] fetch failed: {ex.Message}"); }
             ShowLoading(false);
+            if (_activeTab != "ENGAGEMENT") return;
 
             if (snap == null)
             {
@@ -267,6 +270,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             // result does not affect this load.
             await EnsureArenaNames();
             ShowLoading(false);
+            if (_activeTab != "FREEPLAY") return;
 
             if (snap == null)
             {
@@ -289,6 +293,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             catch (Exception ex) { Console.WriteLine($"[stats-quickmatch] fetch failed: {ex.Message}"); }
             await EnsureArenaNames();
             ShowLoading(false);
+            if (_activeTab != "QUICKMATCH") return;
 
             if (snap == null)
             {
@@ -322,6 +327,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
                 catch (Exception ex) { Console.WriteLine($"[stats-content] workshop name lookup failed: {ex.Message}"); }
             }
             ShowLoading(false);
+            if (_activeTab != "CONTENT") return;
 
             if (snap == null)
             {
@@ -343,6 +349,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             }
             catch (Exception ex) { Console.WriteLine($"[stats-moderation] fetch failed: {ex.Message}"); }
             ShowLoading(false);
+            if (_activeTab != "MODERATION") return;
 
             if (snap == null)
             {
@@ -364,6 +371,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             }
             catch (Exception ex) { Console.WriteLine($"[stats-revenue] fetch failed: {ex.Message}"); }
             ShowLoading(false);
+            if (_activeTab != "REVENUE") return;
 
             if (snap == null)
             {
@@ -385,6 +393,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
             }
             catch (Exception ex) { Console.WriteLine($"[stats-serverhealth] fetch failed: {ex.Message}"); }
             ShowLoading(false);
+            if (_activeTab != "SERVER") return;
 
             if (snap == null)
             {
