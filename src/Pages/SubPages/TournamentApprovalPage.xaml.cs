@@ -242,6 +242,8 @@ public partial class TournamentApprovalPage : UserControl
         Dictionary<string, string> names;
         try { names = await TournamentApprovalDatabase.GetNames(t.Id, ids); }
         catch { names = new Dictionary<string, string>(); }
+        if (pending.SelectedEntryIndex < 0 || pending.SelectedEntryIndex >= TournamentApprovalDatabase.Queue.Count
+            || TournamentApprovalDatabase.Queue[pending.SelectedEntryIndex].Id != t.Id) return;
 
         // Names the server did not return fall back to "Player-" plus the first six characters of
         // the uuid, or the whole uuid if it is shorter.
