@@ -17,7 +17,20 @@ namespace QuabeVio.MissionControl.Reflection
                 AllTypes.Clear();
                 foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
                 {
-                    AllTypes.AddRange(assembly.GetTypes());
+                    try
+                    {
+                        AllTypes.AddRange(assembly.GetTypes());
+                    }
+                    catch (ReflectionTypeLoadException ex)
+                    {
+                        foreach (var type in ex.Types)
+                        {
+                            if (type != null)
+                            {
+                                AllTypes.Add(type);
+                            }
+                        }
+                    }
                 }
                 AllTypesLoaded = true;
             }
