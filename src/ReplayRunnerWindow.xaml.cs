@@ -158,18 +158,22 @@ namespace QuabeVio.MissionControl
                 // The game's replay folder may not exist yet, and the download needs it there.
                 if (dir != null && !Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 await HttpMarshal.GetFile("https://api.example/api/replays/play?replayId=" + Uri.EscapeDataString(_replay.ReplayId), path, new System.Collections.Generic.Dictionary<string, string>(), p => Say("Downloading the replay", "", p));
+                if (_closing) return;
 
                 Say("Preparing the game files", "Making sure the patch this game was played on is installed.", 0);
                 // The patch the match was recorded on is installed before launch; a replay played
                 // on a different patch would not play back the same.
                 var workshop = await ObtenoWorkshopDownloadManager.Download(_replay.PatchId);
+                if (_closing) return;
                 await ObtenoWorkshopSyncManager.Sync(workshop, true, null, (p, status) => Say("Preparing the game files", status ?? "", p));
+                if (_closing) return;
 
                 Say("Starting the game", "The replay opens in the game window. This window closes when you leave the replay.", -1);
                 await StartAsync(game);
             }
             catch (Exception e)
             {
+                if (_closing) return;
                 // 404 here means the game closed before the replay was uploaded, so there is nothing there to play.
                 var notThere = e.Message.Contains("404");
                 // Other failures show the innermost exception message, since wrappers from the
@@ -197,7 +201,9 @@ namespace QuabeVio.MissionControl
             // Launch must finish before Continue; the window minimizes only once both succeed.
             _client.ShowInGameTimer = true;
             await _client.Launch();
+            if (_closing) return;
             await _client.Continue();
+            if (_closing) return;
 
             // Game index 0 gets a pause hint; other games only say how to end.
             Say("Watching the replay", game == 0 ? "In the game: Ctrl + . pauses and resumes." : "Close the game to end the replay.", 100);
