@@ -469,7 +469,9 @@ public partial class ReplayInfoEditor : UserControl
 		var x = FieldValue;
 		Task.Run(async () =>
 		{
-			var refused = await ReplayDatabase.UpdateReplay(x);
+			string refused;
+			try { refused = await ReplayDatabase.UpdateReplay(x); }
+			catch (Exception ex) { refused = ex.Message; }
 			ShowRefusal(x.ReplayId, refused);
 			Dispatcher.Invoke(() => MissionControlPage.ReplaysPage.replays.UpdateVirtualizer(true, false, true));
 			Dispatcher.Invoke(() => loading.Dismiss());
@@ -503,7 +505,9 @@ public partial class ReplayInfoEditor : UserControl
 				var y = FieldValue;
 				Task.Run(async () =>
 				{
-					var refused = await ReplayDatabase.UpdateReplay(y);
+					string refused;
+					try { refused = await ReplayDatabase.UpdateReplay(y); }
+					catch (Exception ex) { refused = ex.Message; }
 					ShowRefusal(y.ReplayId, refused);
 					Dispatcher.Invoke(() => MissionControlPage.ReplaysPage.replays.UpdateVirtualizer(true, false, true));
 					Dispatcher.Invoke(() => loading.Dismiss());
@@ -560,7 +564,9 @@ public partial class ReplayInfoEditor : UserControl
 			var x = FieldValue;
 			Task.Run(async () =>
 			{
-				var refused = await ReplayDatabase.UpdateReplay(x);
+				string refused;
+				try { refused = await ReplayDatabase.UpdateReplay(x); }
+				catch (Exception ex) { refused = ex.Message; }
 				ShowRefusal(x.ReplayId, refused);
 				Dispatcher.Invoke(() => MissionControlPage.ReplaysPage.replays.UpdateVirtualizer(true, false, true));
 				Dispatcher.Invoke(() => loading.Dismiss());
@@ -581,7 +587,9 @@ public partial class ReplayInfoEditor : UserControl
 		var x = FieldValue;
 		Task.Run(async () =>
 		{
-			var refused = await ReplayDatabase.UpdateReplay(x);
+			string refused;
+			try { refused = await ReplayDatabase.UpdateReplay(x); }
+			catch (Exception ex) { refused = ex.Message; }
 			ShowRefusal(x.ReplayId, refused);
 			Dispatcher.Invoke(() => MissionControlPage.ReplaysPage.replays.UpdateVirtualizer(true, false, true));
 			Dispatcher.Invoke(() => loading.Dismiss());
@@ -600,7 +608,9 @@ public partial class ReplayInfoEditor : UserControl
 		var x = FieldValue;
 		Task.Run(async () =>
 		{
-			var refused = await ReplayDatabase.UpdateReplay(x);
+			string refused;
+			try { refused = await ReplayDatabase.UpdateReplay(x); }
+			catch (Exception ex) { refused = ex.Message; }
 			ShowRefusal(x.ReplayId, refused);
 			Dispatcher.Invoke(() => MissionControlPage.ReplaysPage.replays.UpdateVirtualizer(true, false, true));
 			Dispatcher.Invoke(() => loading.Dismiss());
@@ -649,7 +659,9 @@ public partial class ReplayInfoEditor : UserControl
 			var replayId = FieldValue.ReplayId;
 			Task.Run(async () =>
 			{
-				var refused = await ReplayDatabase.RemoveReplay(replayId);
+				string refused;
+				try { refused = await ReplayDatabase.RemoveReplay(replayId); }
+				catch (Exception ex) { refused = ex.Message; }
 				Dispatcher.Invoke(() =>
 				{
 					loading.Dismiss();
@@ -690,7 +702,9 @@ public partial class ReplayInfoEditor : UserControl
 				{
 					// Invalidation goes by id only. Any local edits on FieldValue that were never
 					// saved are not sent with it.
-					var refused = await ReplayDatabase.InvalidateReplay(x.ReplayId);
+					string refused;
+					try { refused = await ReplayDatabase.InvalidateReplay(x.ReplayId); }
+					catch (Exception ex) { refused = ex.Message; }
 					ShowRefusal(x.ReplayId, refused);
 					Dispatcher.Invoke(() => MissionControlPage.ReplaysPage.replays.UpdateVirtualizer(true, false, true));
 					Dispatcher.Invoke(() => loading.Dismiss());
