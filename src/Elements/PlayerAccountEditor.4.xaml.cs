@@ -376,7 +376,8 @@ namespace QuabeVio.MissionControl.Elements
                     long bannedUntil = hours == -2 ? -2 : new DateTimeOffset(DateTime.Now.AddHours(hours)).ToUnixTimeMilliseconds();
                     _ = Task.Run(async () =>
                     {
-                        await ManagementApi.BanIp(AuthManager.CurentUser.AuthInfo(), ip, bannedUntil, submitted[0]);
+                        try { await ManagementApi.BanIp(AuthManager.CurentUser.AuthInfo(), ip, bannedUntil, submitted[0]); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The IP ban was not saved.", ex)); }
                         Dispatcher.Invoke(() => loading.Dismiss());
                     });
                 });
@@ -400,7 +401,8 @@ namespace QuabeVio.MissionControl.Elements
 
                     Task.Run(async () =>
                     {
-                        await ManagementApi.UnbanIp(AuthManager.CurentUser.AuthInfo(), ip);
+                        try { await ManagementApi.UnbanIp(AuthManager.CurentUser.AuthInfo(), ip); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The IP ban was not removed.", ex)); }
                         Dispatcher.Invoke(() => loading.Dismiss());
                     });
                 });
@@ -434,7 +436,8 @@ namespace QuabeVio.MissionControl.Elements
                     long bannedUntil = hours == -2 ? -2 : new DateTimeOffset(DateTime.Now.AddHours(hours)).ToUnixTimeMilliseconds();
                     _ = Task.Run(async () =>
                     {
-                        await ManagementApi.BanDevice(AuthManager.CurentUser.AuthInfo(), deviceId, bannedUntil, submitted[0]);
+                        try { await ManagementApi.BanDevice(AuthManager.CurentUser.AuthInfo(), deviceId, bannedUntil, submitted[0]); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The device ban was not saved.", ex)); }
                         Dispatcher.Invoke(() => loading.Dismiss());
                     });
                 });
@@ -458,7 +461,8 @@ namespace QuabeVio.MissionControl.Elements
 
                     Task.Run(async () =>
                     {
-                        await ManagementApi.UnbanDevice(AuthManager.CurentUser.AuthInfo(), deviceId);
+                        try { await ManagementApi.UnbanDevice(AuthManager.CurentUser.AuthInfo(), deviceId); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The device ban was not removed.", ex)); }
                         Dispatcher.Invoke(() => loading.Dismiss());
                     });
                 });
@@ -500,7 +504,8 @@ namespace QuabeVio.MissionControl.Elements
 
                     Task.Run(async () =>
                     {
-                        await ManagementApi.ClearLoginRecords(AuthManager.CurentUser.AuthInfo(), accountUuid, alsoFromRelated);
+                        try { await ManagementApi.ClearLoginRecords(AuthManager.CurentUser.AuthInfo(), accountUuid, alsoFromRelated); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The login records were not cleared.", ex)); }
                         Dispatcher.Invoke(() => loading.Dismiss());
                     });
                 });
