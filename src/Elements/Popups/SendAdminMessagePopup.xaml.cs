@@ -65,7 +65,10 @@ namespace QuabeVio.MissionControl.Elements.Popups
 			// through the Dispatcher.
 			_ = System.Threading.Tasks.Task.Run(async () =>
 			{
-				AdminMessage? created = await AdminMessagesApi.SendOrUpdate(AuthManager.CurentUser.AuthInfo(), msg);
+				AdminMessage? created;
+				// A send that throws is reported like one the server refused.
+				try { created = await AdminMessagesApi.SendOrUpdate(AuthManager.CurentUser.AuthInfo(), msg); }
+				catch { created = null; }
 				this.Dispatcher.Invoke(() =>
 				{
 					loading.Dismiss();
