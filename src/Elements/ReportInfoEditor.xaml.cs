@@ -726,7 +726,8 @@ namespace QuabeVio.MissionControl.Elements
         {
             var popup = new LoadingPopup();
             PopupVisualizer.ShowPopup(popup);
-            await QuabeVio.MissionControl.Database.AccountDatabase.UpdateAccount(reportedPlayerEditor.FieldValue);
+            try { await QuabeVio.MissionControl.Database.AccountDatabase.UpdateAccount(reportedPlayerEditor.FieldValue); }
+            catch (Exception ex) { AdminUi.Error("The player was not saved.", ex); }
             MissionControlPage.PlayersPage?.accounts.UpdateVirtualizer(true, false, true);
             popup.Dismiss();
         }
@@ -739,7 +740,9 @@ namespace QuabeVio.MissionControl.Elements
 
             var popup = new LoadingPopup();
             PopupVisualizer.ShowPopup(popup);
-            var error = await QuabeVio.MissionControl.Database.ReplayDatabase.UpdateReplay(reportedReplayEditor.FieldValue);
+            string error;
+            try { error = await QuabeVio.MissionControl.Database.ReplayDatabase.UpdateReplay(reportedReplayEditor.FieldValue); }
+            catch (Exception ex) { error = ex.Message; }
             // The replay lists are refreshed even after a refused save, so they show what the
             // server now holds.
             if (error != "")
@@ -1285,7 +1288,8 @@ namespace QuabeVio.MissionControl.Elements
                             savedReport.Status = "handled";
                             savedReport.Resolved = true;
                         });
-                        await QuabeVio.MissionControl.Database.ReportsDatabase.UpdateReport(savedReport);
+                        try { await QuabeVio.MissionControl.Database.ReportsDatabase.UpdateReport(savedReport); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The report was not saved.", ex)); }
 
                         Dispatcher.Invoke(() =>
                         {
@@ -1408,7 +1412,8 @@ namespace QuabeVio.MissionControl.Elements
                     var fieldValue = FieldValue;
                     Task.Run(async () =>
                     {
-                        await QuabeVio.MissionControl.Database.ReportsDatabase.UpdateReport(fieldValue);
+                        try { await QuabeVio.MissionControl.Database.ReportsDatabase.UpdateReport(fieldValue); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The report was not saved.", ex)); }
                         Dispatcher.Invoke(() =>
                         {
                             MissionControlPage.QueueChanged();
@@ -1809,7 +1814,9 @@ namespace QuabeVio.MissionControl.Elements
                     {
                         // The save result controls the follow-up offer. A failed save still
                         // refreshes the queue but does not offer to close the other reports.
-                        bool saved = await QuabeVio.MissionControl.Database.ReportsDatabase.UpdateReport(fieldValue);
+                        bool saved = false;
+                        try { saved = await QuabeVio.MissionControl.Database.ReportsDatabase.UpdateReport(fieldValue); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The report was not saved.", ex)); }
                         Dispatcher.Invoke(() =>
                         {
                             MissionControlPage.QueueChanged();
