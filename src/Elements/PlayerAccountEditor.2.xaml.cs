@@ -165,10 +165,14 @@ namespace QuabeVio.MissionControl.Elements
             LoadingPopup loading = new LoadingPopup();
             PopupVisualizer.ShowPopup(loading, null);
 
-            await ManagementApi.SetAltImmune(AuthManager.CurentUser.AuthInfo(), accountUuid, isAltImmune);
-            // The alt map is rebuilt from the database so the list reflects the new immunity
-            // setting.
-            await AccountDatabase.Reload();
+            try
+            {
+                await ManagementApi.SetAltImmune(AuthManager.CurentUser.AuthInfo(), accountUuid, isAltImmune);
+                // The alt map is rebuilt from the database so the list reflects the new immunity
+                // setting.
+                await AccountDatabase.Reload();
+            }
+            catch (Exception ex) { AdminUi.Error("The alt immunity was not saved.", ex); }
 
             Dispatcher.Invoke(() =>
             {
@@ -503,7 +507,8 @@ namespace QuabeVio.MissionControl.Elements
                 }
                 // Only the legacy path writes the account back. Live bans were already lifted on
                 // the server above.
-                await AccountDatabase.UpdateAccount(FieldValue);
+                try { await AccountDatabase.UpdateAccount(FieldValue); }
+                catch (Exception ex) { AdminUi.Error("The pardon was not saved.", ex); }
             }
 
             RefreshSuspendActionState(FieldValue);
