@@ -250,13 +250,17 @@ namespace QuabeVio.MissionControl.Elements
         {
             var loading = new LoadingPopup();
             PopupVisualizer.ShowPopup(loading);
-            var log = await ManagementApi.InspectQueue(AuthManager.CurentUser.AuthInfo(), ArenaId);
-            // A unique temp name keeps repeated inspections from overwriting each other's log
-            // files.
-            var tempFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString() + ".txt");
-            System.IO.File.WriteAllText(tempFile, log);
-            // UseShellExecute opens the .txt file with the system's default handler.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo() { FileName = tempFile, UseShellExecute = true });
+            try
+            {
+                var log = await ManagementApi.InspectQueue(AuthManager.CurentUser.AuthInfo(), ArenaId);
+                // A unique temp name keeps repeated inspections from overwriting each other's log
+                // files.
+                var tempFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString() + ".txt");
+                System.IO.File.WriteAllText(tempFile, log);
+                // UseShellExecute opens the .txt file with the system's default handler.
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo() { FileName = tempFile, UseShellExecute = true });
+            }
+            catch (Exception ex) { AdminUi.Error("The queue could not be inspected.", ex); }
             loading.Dismiss();
         }
     }
