@@ -59,6 +59,15 @@ public class CoreDataTests
         changed.DisplayName = "AnaRenamed";
         await AccountsApi.UpdateAccountDetailed(AuthManager.CurentUser.AuthInfo(), changed);
         Assert.Equal("AnaStorm", (await AccountDatabase.EnsureFullDetail(ana)).DisplayName);
+
+        // A sign-out while a detail fetch waits for its answer leaves the emptied list as it is.
+        var chen = Uuid("ChenLi");
+        var release = TestSession.HoldBackend();
+        var pending = AccountDatabase.EnsureFullDetail(chen);
+        AccountDatabase.Clear();
+        await release();
+        Assert.Equal(chen, (await pending).Uuid);
+        Assert.Empty(AccountDatabase.Accounts);
     }
 
     [Fact]

@@ -75,6 +75,14 @@ public class DataLayerTests
 
         await StatisticsDatabase.EnsureSeries(1);
         Assert.Equal(new long[] { 97, 231, 254 }, StatisticsDatabase.DataSet[1].Points.Select(p => p.Measurement));
+
+        // A sign-out while a series is fetched leaves the emptied list as it is.
+        var release = TestSession.HoldBackend();
+        var pending = StatisticsDatabase.EnsureSeries(2);
+        StatisticsDatabase.Clear();
+        await release();
+        await pending;
+        Assert.Empty(StatisticsDatabase.DataSet);
     }
 
     [Fact]

@@ -25,4 +25,14 @@ internal static class TestSession
         AuthManager.IsAuthenticated = true;
         return "";
     }
+
+    /// <summary>Keeps the backend busy until the returned release runs, so a call made meanwhile waits for its answer.</summary>
+    public static Func<Task> HoldBackend()
+    {
+        var held = new ManualResetEventSlim();
+        var release = new ManualResetEventSlim();
+        var holder = Store.Use(() => { held.Set(); release.Wait(); return 0; });
+        held.Wait();
+        return () => { release.Set(); return holder; };
+    }
 }
