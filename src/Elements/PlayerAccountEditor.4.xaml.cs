@@ -311,6 +311,10 @@ namespace QuabeVio.MissionControl.Elements
                 // and leaves the button re-enabled by the finally block.
                 _loadedNoteForUuid = targetUuid;
             }
+            catch
+            {
+                PopupVisualizer.ShowPopup(new MessagePopup("SAVE FAILED", "The admin note could not be saved."));
+            }
             finally
             {
                 AdminUi.SetEnabled(saveAdminNote, true);
@@ -363,10 +367,17 @@ namespace QuabeVio.MissionControl.Elements
                     // other number of hours becomes an absolute epoch-ms deadline from the admin's
                     // local clock, e.g. 24 entered at 12:00 gives the epoch-ms of 12:00 the next
                     // day.
-                    long bannedUntil = long.Parse(submitted[1]) == -2 ? -2 : new DateTimeOffset(DateTime.Now.AddHours(long.Parse(submitted[1]))).ToUnixTimeMilliseconds();
+                    if (!long.TryParse(submitted[1], out long hours))
+                    {
+                        loading.Dismiss();
+                        PopupVisualizer.ShowPopup(new MessagePopup("INVALID DURATION", "Enter a whole number of hours, or -2 for forever."));
+                        return;
+                    }
+                    long bannedUntil = hours == -2 ? -2 : new DateTimeOffset(DateTime.Now.AddHours(hours)).ToUnixTimeMilliseconds();
                     _ = Task.Run(async () =>
                     {
-                        await ManagementApi.BanIp(AuthManager.CurentUser.AuthInfo(), ip, bannedUntil, submitted[0]);
+                        try { await ManagementApi.BanIp(AuthManager.CurentUser.AuthInfo(), ip, bannedUntil, submitted[0]); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The IP ban was not saved.", ex)); }
                         Dispatcher.Invoke(() => loading.Dismiss());
                     });
                 });
@@ -390,7 +401,8 @@ namespace QuabeVio.MissionControl.Elements
 
                     Task.Run(async () =>
                     {
-                        await ManagementApi.UnbanIp(AuthManager.CurentUser.AuthInfo(), ip);
+                        try { await ManagementApi.UnbanIp(AuthManager.CurentUser.AuthInfo(), ip); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The IP ban was not removed.", ex)); }
                         Dispatcher.Invoke(() => loading.Dismiss());
                     });
                 });
@@ -415,10 +427,17 @@ namespace QuabeVio.MissionControl.Elements
 
                     // Same duration rule as the IP ban: -2 stays as the forever marker, otherwise
                     // hours from now become an absolute epoch-ms deadline.
-                    long bannedUntil = long.Parse(submitted[1]) == -2 ? -2 : new DateTimeOffset(DateTime.Now.AddHours(long.Parse(submitted[1]))).ToUnixTimeMilliseconds();
+                    if (!long.TryParse(submitted[1], out long hours))
+                    {
+                        loading.Dismiss();
+                        PopupVisualizer.ShowPopup(new MessagePopup("INVALID DURATION", "Enter a whole number of hours, or -2 for forever."));
+                        return;
+                    }
+                    long bannedUntil = hours == -2 ? -2 : new DateTimeOffset(DateTime.Now.AddHours(hours)).ToUnixTimeMilliseconds();
                     _ = Task.Run(async () =>
                     {
-                        await ManagementApi.BanDevice(AuthManager.CurentUser.AuthInfo(), deviceId, bannedUntil, submitted[0]);
+                        try { await ManagementApi.BanDevice(AuthManager.CurentUser.AuthInfo(), deviceId, bannedUntil, submitted[0]); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The device ban was not saved.", ex)); }
                         Dispatcher.Invoke(() => loading.Dismiss());
                     });
                 });
@@ -442,7 +461,8 @@ namespace QuabeVio.MissionControl.Elements
 
                     Task.Run(async () =>
                     {
-                        await ManagementApi.UnbanDevice(AuthManager.CurentUser.AuthInfo(), deviceId);
+                        try { await ManagementApi.UnbanDevice(AuthManager.CurentUser.AuthInfo(), deviceId); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The device ban was not removed.", ex)); }
                         Dispatcher.Invoke(() => loading.Dismiss());
                     });
                 });
@@ -484,7 +504,8 @@ namespace QuabeVio.MissionControl.Elements
 
                     Task.Run(async () =>
                     {
-                        await ManagementApi.ClearLoginRecords(AuthManager.CurentUser.AuthInfo(), accountUuid, alsoFromRelated);
+                        try { await ManagementApi.ClearLoginRecords(AuthManager.CurentUser.AuthInfo(), accountUuid, alsoFromRelated); }
+                        catch (Exception ex) { Dispatcher.Invoke(() => AdminUi.Error("The login records were not cleared.", ex)); }
                         Dispatcher.Invoke(() => loading.Dismiss());
                     });
                 });
