@@ -37,7 +37,7 @@ namespace QuabeVio.MissionControl.Elements
                 // moderator sees them without leaving the report.
                 ShowReportMatches(value);
 
-                // The accused player (Card FXl4ihMg block 6) only applies to player
+                // The accused player only applies to player
                 // reports. For any other type these are invisible.
                 if (value.Type == "player_report")
                 {
@@ -51,7 +51,7 @@ namespace QuabeVio.MissionControl.Elements
                     accusedPlayer.Visibility = Visibility.Collapsed;
                 }
 
-                // Replay winner-claim (Card ProQoGK1): when a replay report
+                // Replay winner-claim: when a replay report
                 // has category="winner_claim" the reporter is disputing who
                 // won. The claimed winner's UUID is embedded at the top of
                 // the comment. We surface the resolved account here so
@@ -134,7 +134,7 @@ namespace QuabeVio.MissionControl.Elements
                         AuthManager.CurentUser.GetAdminRank(), AppellantRank(value))
                     ? Visibility.Visible : Visibility.Collapsed;
 
-                // A workshop access request (Trello card 0TheuXrL) can be
+                // A workshop access request can be
                 // accepted, which grants workshop_access to the account in
                 // one click so the player can publish to the workshop on
                 // their next sign-in.
@@ -624,7 +624,7 @@ namespace QuabeVio.MissionControl.Elements
             timeline.Reload();
         }
 
-        // Card ETtcSZXH: when a report is about a replay, the moderator
+        // When a report is about a replay, the moderator
         // shouldn't have to switch tabs to inspect or fix the replay, so the
         // inline editor shows it with the same Save button as the Replays tab.
         // Hydrate the full detail (players included) before binding for the
@@ -754,7 +754,7 @@ namespace QuabeVio.MissionControl.Elements
             popup.Dismiss();
         }
 
-        // Card 4TRczB3K (2.2): one-click combined save + close report for
+        // One-click combined save + close report for
         // replay reports, typically used when the replay turns out to be
         // valid and the result is correct, so the admin doesn't need to save
         // and then come back to close.
@@ -820,7 +820,7 @@ namespace QuabeVio.MissionControl.Elements
                 null);
         }
 
-        // Card 7nRYRGHm (2.4): one-click combined finalize-replay + close
+        // One-click combined finalize-replay + close
         // report. Saves the replay, then closes the report with the
         // "handled" status and a standard note attached. An optional
         // text input lets the admin add detail for the reporter.
@@ -883,7 +883,7 @@ namespace QuabeVio.MissionControl.Elements
                 null);
         }
 
-        // Card GwRwjBCB: a replay with broken data can be marked invalid and
+        // A replay with broken data can be marked invalid and
         // the report closed in one click. The replay is invalidated through
         // ReplayDatabase.InvalidateReplay before the report is saved.
         void OnInvalidateReplayAndCloseReport(object sender, RoutedEventArgs e)
@@ -1154,7 +1154,7 @@ namespace QuabeVio.MissionControl.Elements
 
         static string ExtractAppealTwitchChannel(string comment) => FeaturedAppealComment.ExtractTwitchChannel(comment);
 
-        // Account access request (Trello card 0TheuXrL). Asks the server to
+        // Account access request. Asks the server to
         // grant workshop access for the account the request names, then
         // marks the request handled.
         async void OnAcceptWorkshopRequest(object sender, RoutedEventArgs e)
@@ -1349,7 +1349,7 @@ namespace QuabeVio.MissionControl.Elements
             PromptAndApply("REOPEN REPORT", "Why are you reopening this report?", "open");
         }
 
-        // Card 3XvJYGGc: archive / restore. A visibility toggle, not a
+        // Archive / restore. A visibility toggle, not a
         // status transition - the report keeps its status and its actions.
         // Once the server accepts, the cached copy is shown again so the
         // button label reflects the new state.
@@ -1985,7 +1985,7 @@ namespace QuabeVio.MissionControl.Elements
 
         async System.Threading.Tasks.Task RenderGameChatAsync(ReportInfo value)
         {
-            // Handled for player reports too (Card ECHVzykd): a reported
+            // Handled for player reports too: a reported
             // player's relay log is a strong evidence source, and the
             // endpoint already scopes player reports to the reported
             // player's messages.
