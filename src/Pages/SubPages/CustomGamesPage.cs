@@ -841,8 +841,7 @@ namespace QuabeVio.MissionControl.Pages.SubPages
 
         static TextBox Field(string placeholder)
         {
-            var tb = new TextBox { MinWidth = 220, Background = Line, Foreground = Text, BorderBrush = Line, Padding = new Thickness(6), ToolTip = placeholder };
-            return tb;
+            return new TextBox { MinWidth = 220, Background = Line, Foreground = Text, BorderBrush = Line, Padding = new Thickness(6), ToolTip = placeholder };
         }
 
         static Button SmallButton(string label, Brush fg)
