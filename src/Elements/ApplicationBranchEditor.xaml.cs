@@ -80,8 +80,8 @@ namespace QuabeVio.MissionControl.Elements
 
             upload();
 
-            // This is async void, so callers return before the upload finishes, and an exception
-            // thrown here is not returned to any caller.
+            // This is async void, so callers return before the upload finishes, and a failure is
+            // shown here because it reaches no caller.
             async void upload()
             {
                 IsUpdating = true;
