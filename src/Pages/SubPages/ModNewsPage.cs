@@ -385,6 +385,8 @@ public class ModNewsPage : UserControl
         _editingId = post.Id;
         _editHeader.Text = "Edit mod news";
         RebuildModCombo();
+        // A post for a mod outside the fetched list gets its own entry, so a save keeps its mod.
+        if (!_mods.Any(m => m.Guid == post.ModGuid)) _editMod.Items.Add(new ComboBoxItem { Tag = post.ModGuid, Content = ModName(post.ModGuid) });
         // The mod must be selected before the versions are rebuilt with keep. The SelectionChanged
         // handler rebuilds versions without keep, and running it afterwards would drop the post's
         // version.
