@@ -41,9 +41,10 @@ namespace QuabeVio.MissionControl.Elements
 
         void AddBranch(ApplicationBranch version, string ?uploadPath = null)
         {
-            // Application is a snapshot built from the current editor fields. Later edits to id or
-            // name are not seen by this branch editor.
-            var editor = new ApplicationBranchEditor() { Application = FieldValue, FieldValue = version };
+            // Application is a snapshot of the current id and name only, so branches that still share
+            // a name do not stop another being added. Later edits to id or name are not seen by this
+            // branch editor.
+            var editor = new ApplicationBranchEditor() { Application = new ApplicationInfo(id.FieldValue, name.FieldValue, new(), new()), FieldValue = version };
             editor.OnRemove += (a, b) => RemoveBranch(editor);
             branches.Children.Add(editor);
 
