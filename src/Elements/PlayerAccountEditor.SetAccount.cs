@@ -25,9 +25,9 @@ namespace QuabeVio.MissionControl.Elements
 
         public void SetAccount(PlayerAccount value)
         {
-            // Fixed arena-settings scope ids, used only to pre-tick per-arena toggles when the
-            // list is rebuilt.
-            var settingsScope = new List<string>() { "team4v4", "ffa4", "ffa8", "clanvclan", "raceclanvclan", "singles", "doubles", "triples" };
+            // The account's stored arena-settings ids, used only to pre-tick per-arena toggles when
+            // the list is rebuilt.
+            var settingsScope = value.ArenaSettingsPermissions;
             var allArenaSettingsPermissionEditor = new PermissionFieldEditor() {
                 Title = "All arenas",
                 FieldValue = value.ArenaSettingsPermissions.Contains("*"),
